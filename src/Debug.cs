@@ -14,7 +14,8 @@ namespace ScreenLink
 
         public static void Log(string msg)
         {
-            OutputDebugString(msg);
+            if (OperatingSystem.IsWindows())
+                OutputDebugString(msg);
             Console.WriteLine(msg);
         }
 

@@ -14,6 +14,72 @@ namespace ScreenLink
             this.deckLink = deckLink;
         }
     }
+    public class DeckLinkProfileEventArgs : EventArgs
+    {
+        public readonly DeckLinkAPI.IDeckLinkProfile deckLinkProfile;
+        public DeckLinkProfileEventArgs(DeckLinkAPI.IDeckLinkProfile deckLinkProfile)
+        {
+            this.deckLinkProfile = deckLinkProfile;
+        }
+    }
+
+    /// <summary>
+    /// Installs device notifications on the driver's discovery object and raises DeviceArrived and
+    /// DeviceRemoved for each IDeckLink it reports.
+    /// </summary>
+    public class DeckLinkDeviceDiscovery : IDeckLinkDeviceNotificationCallback
+    {
+        readonly DeckLinkAPI.IDeckLinkDiscovery m_deckLinkDiscovery;
+
+        public event EventHandler<DeckLinkDiscoveryEventArgs> DeviceArrived;
+        public event EventHandler<DeckLinkDiscoveryEventArgs> DeviceRemoved;
+
+        public DeckLinkDeviceDiscovery()
+        {
+            m_deckLinkDiscovery = new CDeckLinkDiscovery();
+        }
+
+        public void Enable()
+        {
+            m_deckLinkDiscovery.InstallDeviceNotifications(this);
+        }
+
+        public void Disable()
+        {
+            m_deckLinkDiscovery.UninstallDeviceNotifications();
+        }
+
+        void IDeckLinkDeviceNotificationCallback.DeckLinkDeviceArrived(IDeckLink deckLinkDevice)
+        {
+            DeviceArrived?.Invoke(this, new DeckLinkDiscoveryEventArgs(deckLinkDevice));
+        }
+
+        void IDeckLinkDeviceNotificationCallback.DeckLinkDeviceRemoved(IDeckLink deckLinkDevice)
+        {
+            DeviceRemoved?.Invoke(this, new DeckLinkDiscoveryEventArgs(deckLinkDevice));
+        }
+    }
+
+    /// <summary>
+    /// Handed to every DeckLinkOutputDevice; raises ProfileChanging and ProfileActivated for the
+    /// profile the driver reports.
+    /// </summary>
+    public class ProfileCallback : IDeckLinkProfileCallback
+    {
+        public event EventHandler<DeckLinkProfileEventArgs> ProfileChanging;
+        public event EventHandler<DeckLinkProfileEventArgs> ProfileActivated;
+
+        void IDeckLinkProfileCallback.ProfileChanging(IDeckLinkProfile profileToBeActivated, int streamsWillBeForcedToStop)
+        {
+            ProfileChanging?.Invoke(this, new DeckLinkProfileEventArgs(profileToBeActivated));
+        }
+
+        void IDeckLinkProfileCallback.ProfileActivated(IDeckLinkProfile activatedProfile)
+        {
+            ProfileActivated?.Invoke(this, new DeckLinkProfileEventArgs(activatedProfile));
+        }
+    }
+
     /// <summary>
     /// Thrown by the DeckLinkOutputDevice constructor when the device reports no playback support.
     /// </summary>

@@ -5,6 +5,16 @@ using System.Runtime.InteropServices;
 namespace ScreenLink
 {
     /// <summary>
+    /// One video-range colour in 10-bit components.
+    /// </summary>
+    internal struct Color10BitYUV
+    {
+        public ushort Y;
+        public ushort Cb;
+        public ushort Cr;
+    }
+
+    /// <summary>
     /// 测试信号生成器（C# 版本）
     /// </summary>
     internal static class SignalGenerator

@@ -19,6 +19,14 @@ namespace DeckLinkAPI
     public enum _BMDColorspace : int { bmdColorspaceRec601 = 0x72363031, bmdColorspaceRec709 = 0x72373039, bmdColorspaceRec2020 = 0x32303230 };
     [TypeIdentifier("d864517a-edd5-466d-867d-c819f1c052bb", "DeckLinkAPI._BMDDeckLinkAPIInformationID")]
     public enum _BMDDeckLinkAPIInformationID { BMDDeckLinkAPIVersion = 0x76657273, BMDDeckLinkAPIEngineeringModeSetDeviceFilter = 0x65696366, BMDDeckLinkAPIRCTag = 0x74675243, BMDDeckLinkAPIEngineeringMode = 0x656E676D, BMDDeckLinkAPIStreamingServerRunning = 0x73747372 };
+    [TypeIdentifier("d864517a-edd5-466d-867d-c819f1c052bb", "DeckLinkAPI._BMDDisplayMode")]
+    public enum _BMDDisplayMode : int { bmdModeNTSC = 0x6E747363, bmdModeNTSC2398 = 0x6E743233, bmdModePAL = 0x70616C20, bmdModeNTSCp = 0x6E747370, bmdModePALp = 0x70616C70, bmdModeHD1080p30 = 0x48703330, bmdMode4K2160p30 = 0x346B3330 };
+    [TypeIdentifier("d864517a-edd5-466d-867d-c819f1c052bb", "DeckLinkAPI._BMDPixelFormat")]
+    public enum _BMDPixelFormat : int { bmdFormatUnspecified = 0, bmdFormat8BitYUV = 0x32767579, bmdFormat10BitYUV = 0x76323130, bmdFormat8BitARGB = 32, bmdFormat8BitBGRA = 0x42475241, bmdFormat10BitRGB = 0x72323130, bmdFormat10BitRGBXLE = 0x5231306C, bmdFormat10BitRGBX = 0x52313062 };
+    [TypeIdentifier("d864517a-edd5-466d-867d-c819f1c052bb", "DeckLinkAPI._BMDVideoOutputConversionMode")]
+    public enum _BMDVideoOutputConversionMode : int { bmdNoVideoOutputConversion = 0x6E6F6E65 };
+    [TypeIdentifier("d864517a-edd5-466d-867d-c819f1c052bb", "DeckLinkAPI._BMDDeckLinkStatusID")]
+    public enum _BMDDeckLinkStatusID : int { bmdDeckLinkStatusBusy = 0x62757379 };
     [TypeIdentifier("d864517a-edd5-466d-867d-c819f1c052bb", "DeckLinkAPI._BMDDeckLinkAttributeID")]
     public enum _BMDDeckLinkAttributeID
     {
@@ -39,6 +47,15 @@ namespace DeckLinkAPI
     /// function. TypeIdentifier makes the type match by its GUID across assemblies, so the GUID
     /// must stay the same.
     /// </summary>
+    [ComImport, Guid("C418FBDD-0587-48ED-8FE5-640F0A14AF91"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), TypeIdentifier]
+    public interface IDeckLink
+    {
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        void GetModelName([MarshalAs(UnmanagedType.BStr)] out string modelName);
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        void GetDisplayName([MarshalAs(UnmanagedType.BStr)] out string displayName);
+    }
+
     [ComImport, Guid("3EB2C1AB-0A3D-4523-A3AD-F40D7FB14E78"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), TypeIdentifier]
     public interface IDeckLinkDisplayMode
     {
@@ -92,6 +109,23 @@ namespace DeckLinkAPI
         void ScheduledPlaybackHasStopped();
     }
 
+    [ComImport, Guid("403C681B-7F46-4A12-B993-2BB127084EE6"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), TypeIdentifier]
+    public interface IDeckLinkAudioOutputCallback
+    {
+        /// <summary>
+        /// preroll is a native boolean, nonzero while audio preroll is running.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        void RenderAudioSamples([In] int preroll);
+    }
+
+    [ComImport, Guid("B1D3F49A-85FE-4C5D-95C8-0B5D5DCCD438"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), TypeIdentifier]
+    public interface IDeckLinkScreenPreviewCallback
+    {
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        void DrawFrame([In, MarshalAs(UnmanagedType.Interface)] IDeckLinkVideoFrame theFrame);
+    }
+
     [ComImport, Guid("3F716FE0-F023-4111-BE5D-EF4414C05B17"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), TypeIdentifier]
     public interface IDeckLinkVideoFrame
     {
@@ -118,6 +152,7 @@ namespace DeckLinkAPI
         new int GetHeight();
         [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig, MethodCodeType = MethodCodeType.Runtime)]
         new int GetRowBytes();
+        void _VtblGap1_2();
         /// <summary>
         /// The returned pointer addresses frame memory owned by the native frame. It is valid only
         /// while that frame is alive. Its size is GetRowBytes times GetHeight.
@@ -145,12 +180,14 @@ namespace DeckLinkAPI
         void EnableVideoOutput([In] _BMDDisplayMode displayMode, [In] _BMDVideoOutputFlags flags);
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void DisableVideoOutput();
+        void _VtblGap1_1();
         /// <summary>
         /// rowBytes must cover at least width pixels in the chosen pixel format. The buffer size is
         /// rowBytes times height.
         /// </summary>
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void CreateVideoFrame([In] int width, [In] int height, [In] int rowBytes, [In] _BMDPixelFormat pixelFormat, [In] _BMDFrameFlags flags, [MarshalAs(UnmanagedType.Interface)] out IDeckLinkMutableVideoFrame outFrame);
+        void _VtblGap2_2();
         /// <summary>
         /// Both displayTime and displayDuration are in units of timeScale. At timeScale 60000 with
         /// duration 1001, frame n is shown at n times 1001.
@@ -173,6 +210,7 @@ namespace DeckLinkAPI
         void EnableAudioOutput([In] _BMDAudioSampleRate sampleRate, [In] _BMDAudioSampleType sampleType, [In] uint channelCount, [In] _BMDAudioOutputStreamType streamType);
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void DisableAudioOutput();
+        void _VtblGap3_1();
         /// <summary>
         /// Samples scheduled between BeginAudioPreroll and EndAudioPreroll fill the buffer before
         /// playback starts.
@@ -194,6 +232,7 @@ namespace DeckLinkAPI
         /// </summary>
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void GetBufferedAudioSampleFrameCount(out uint bufferedSampleFrameCount);
+        void _VtblGap4_1();
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void SetAudioCallback([In] [MarshalAs(UnmanagedType.Interface)] IDeckLinkAudioOutputCallback theCallback);
         /// <summary>
@@ -208,6 +247,7 @@ namespace DeckLinkAPI
         /// </summary>
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void StopScheduledPlayback([In] long stopPlaybackAtTime, out long actualStopTime, [In] long timeScale);
+        void _VtblGap5_1();
         /// <summary>
         /// streamTime is given in desiredTimeScale units. The value can be compared with scheduled
         /// display times only when both use the same scale.
@@ -244,6 +284,7 @@ namespace DeckLinkAPI
         /// </summary>
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void SetFlag([In] _BMDDeckLinkConfigurationID cfgID, [In] int value);
+        void _VtblGap1_1();
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void SetInt([In] _BMDDeckLinkConfigurationID cfgID, [In] long value);
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
@@ -314,7 +355,36 @@ namespace DeckLinkAPI
     [ComImport, Guid("30D41429-3998-4B6D-84F8-78C94A797C6E"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), TypeIdentifier]
     public interface IDeckLinkProfileManager
     {
+        void _VtblGap1_2();
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         void SetCallback([In, MarshalAs(UnmanagedType.Interface)] IDeckLinkProfileCallback callback);
     }
+
+    [ComImport, Guid("7BEA3C68-730D-4322-AF34-8A7152B532A4"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), TypeIdentifier]
+    public interface IDeckLinkAPIInformation
+    {
+        void _VtblGap1_3();
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        void GetString([In] _BMDDeckLinkAPIInformationID cfgID, [MarshalAs(UnmanagedType.BStr)] out string value);
+    }
+
+    /// <summary>
+    /// Creatable classes, declared as a type library import declares them: the CoClass interface
+    /// carries the default interface's IID, so both new and a cast of a COM object created from
+    /// the CLSID work.
+    /// </summary>
+    [ComImport, Guid("CDBF631C-BC76-45FA-B44D-C55059BC6101"), CoClass(typeof(CDeckLinkDiscoveryClass))]
+    public interface CDeckLinkDiscovery : IDeckLinkDiscovery { }
+    [ComImport, Guid("22FBFC33-8D07-495C-A5BF-DAB5EA9B82DB"), ClassInterface(ClassInterfaceType.None)]
+    public class CDeckLinkDiscoveryClass { }
+
+    [ComImport, Guid("3BBCB8A2-DA2C-42D9-B5D8-88083644E99A"), CoClass(typeof(CDeckLinkVideoConversionClass))]
+    public interface CDeckLinkVideoConversion : IDeckLinkVideoConversion { }
+    [ComImport, Guid("7DBBBB11-5B7B-467D-AEA4-CEA468FD368C"), ClassInterface(ClassInterfaceType.None)]
+    public class CDeckLinkVideoConversionClass { }
+
+    [ComImport, Guid("7BEA3C68-730D-4322-AF34-8A7152B532A4"), CoClass(typeof(CDeckLinkAPIInformationClass))]
+    public interface CDeckLinkAPIInformation : IDeckLinkAPIInformation { }
+    [ComImport, Guid("263CA19F-ED09-482E-9F9D-84005783A237"), ClassInterface(ClassInterfaceType.None)]
+    public class CDeckLinkAPIInformationClass { }
 }
