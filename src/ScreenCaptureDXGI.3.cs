@@ -174,7 +174,7 @@ namespace ScreenLink
                             // pixels. A 2560-wide source on a 1280-wide frame gives scaleX 0.5.
                             float scaleX = (float)outputWidth / (float)m_sourceWidth;
                             float scaleY = (float)outputHeight / (float)m_sourceHeight;
-                            DrawCursorOnBuffer(dstPtr, outputWidth, outputHeight, destRowBytes, isBGRA: true, scaleX, scaleY);
+                            DrawCursorOnBuffer(dstPtr, outputWidth, outputHeight, destRowBytes, isARGB: true, scaleX, scaleY);
                         }
                     }
                     return true;
@@ -786,5 +786,53 @@ namespace ScreenLink
         }
 
         #endregion
+
+        /// <summary>
+        /// Keeps one B8G8R8A8 source texture and view per monitor at its current size. An absent
+        /// monitor (size 0) has neither, so its slot is bound empty.
+        /// </summary>
+        private void EnsureMultiMonitorTextures(int src1Width, int src1Height, int src2Width, int src2Height, int src3Width, int src3Height, int src4Width, int src4Height)
+        {
+            EnsureMonitorTexture(ref m_gpuMonitor1Texture, ref m_gpuMonitor1SRV, src1Width, src1Height);
+            EnsureMonitorTexture(ref m_gpuMonitor2Texture, ref m_gpuMonitor2SRV, src2Width, src2Height);
+            EnsureMonitorTexture(ref m_gpuMonitor3Texture, ref m_gpuMonitor3SRV, src3Width, src3Height);
+            EnsureMonitorTexture(ref m_gpuMonitor4Texture, ref m_gpuMonitor4SRV, src4Width, src4Height);
+        }
+
+        private void EnsureMonitorTexture(ref Texture2D texture, ref ShaderResourceView srv, int width, int height)
+        {
+            if (texture != null && texture.Description.Width == width && texture.Description.Height == height)
+                return;
+
+            srv?.Dispose();
+            srv = null;
+            texture?.Dispose();
+            texture = null;
+            if (width <= 0 || height <= 0)
+                return;
+
+            texture = new Texture2D(m_device, new Texture2DDescription
+            {
+                Width = width,
+                Height = height,
+                MipLevels = 1,
+                ArraySize = 1,
+                Format = SharpDX.DXGI.Format.B8G8R8A8_UNorm,
+                SampleDescription = new SharpDX.DXGI.SampleDescription(1, 0),
+                Usage = ResourceUsage.Default,
+                BindFlags = BindFlags.ShaderResource,
+                CpuAccessFlags = CpuAccessFlags.None,
+                OptionFlags = ResourceOptionFlags.None
+            });
+            srv = new ShaderResourceView(m_device, texture);
+        }
+
+        /// <summary>
+        /// Copies a tightly packed BGRA buffer (width * 4 bytes a row) into a source texture.
+        /// </summary>
+        private void UploadBufferToTexture(byte[] buffer, Texture2D texture, int width, int height)
+        {
+            m_context.UpdateSubresource(buffer, texture, 0, width * 4, width * 4 * height);
+        }
     }
 }

@@ -639,5 +639,153 @@ namespace ScreenLink
             m_gpuPanoramicConstantBuffer = new SharpDX.Direct3D11.Buffer(m_device, Utilities.SizeOf<PanoramicConstants>(),
                 ResourceUsage.Dynamic, BindFlags.ConstantBuffer, CpuAccessFlags.Write, ResourceOptionFlags.None, 0);
         }
+
+        /// <summary>
+        /// Composes the Panoramic frame on the GPU from up to four captured monitor views: output
+        /// pixel x shows normalized desktop position viewportX + x * invOutputScale, taken from the
+        /// monitor whose normalized span holds it (see the panoramic shaders). Writes ARGB, or 2vuy
+        /// when yuv is set, straight into destFrame. Returns false, with nothing written, when the
+        /// GPU path is not available or anything fails.
+        /// </summary>
+        public unsafe bool ComposePanoramicGPU(DeckLinkAPI.IDeckLinkVideoFrame destFrame, float viewportX, float invOutputScale,
+            ShaderResourceView srv1, float mon1NormLeft, float mon1NormRight, float mon1InvScale, int mon1SrcWidth, int mon1SrcHeight,
+            ShaderResourceView srv2, float mon2NormLeft, float mon2NormRight, float mon2InvScale, int mon2SrcWidth, int mon2SrcHeight,
+            ShaderResourceView srv3, float mon3NormLeft, float mon3NormRight, float mon3InvScale, int mon3SrcWidth, int mon3SrcHeight,
+            ShaderResourceView srv4, float mon4NormLeft, float mon4NormRight, float mon4InvScale, int mon4SrcWidth, int mon4SrcHeight,
+            int monitorCount, bool yuv, ScalingMode scalingMode)
+        {
+            if (!m_gpuAccelAvailable || m_device == null || m_context == null || srv1 == null)
+                return false;
+
+            int destWidth = destFrame.GetWidth();
+            int destHeight = destFrame.GetHeight();
+            int destRowBytes = destFrame.GetRowBytes();
+            // 2vuy packs a pixel pair into each uint, so its texture and dispatch are half as wide.
+            int texelWidth = yuv ? destWidth / 2 : destWidth;
+
+            try
+            {
+                if (m_csPanoramicComposite == null)
+                    InitializePanoramicShader();
+
+                if (yuv)
+                    EnsureComposeTextures(ref m_gpuOutputTextureYUV_MM, ref m_gpuOutputUAV_YUV_MM, ref m_gpuStagingTextureYUV_MM, texelWidth, destHeight);
+                else
+                    EnsureComposeTextures(ref m_gpuOutputTexture_MM, ref m_gpuOutputUAV_MM, ref m_gpuStagingTexture_MM, texelWidth, destHeight);
+
+                var constants = new PanoramicConstants
+                {
+                    destWidth = (uint)destWidth,
+                    destHeight = (uint)destHeight,
+                    viewportX = viewportX,
+                    invOutputScale = invOutputScale,
+                    monitorCount = (uint)monitorCount,
+                    mon1NormLeft = mon1NormLeft, mon1NormRight = mon1NormRight, mon1InvScale = mon1InvScale,
+                    mon1SrcWidth = (uint)mon1SrcWidth, mon1SrcHeight = (uint)mon1SrcHeight,
+                    mon2NormLeft = mon2NormLeft, mon2NormRight = mon2NormRight, mon2InvScale = mon2InvScale,
+                    mon2SrcWidth = (uint)mon2SrcWidth, mon2SrcHeight = (uint)mon2SrcHeight,
+                    mon3NormLeft = mon3NormLeft, mon3NormRight = mon3NormRight, mon3InvScale = mon3InvScale,
+                    mon3SrcWidth = (uint)mon3SrcWidth, mon3SrcHeight = (uint)mon3SrcHeight,
+                    mon4NormLeft = mon4NormLeft, mon4NormRight = mon4NormRight, mon4InvScale = mon4InvScale,
+                    mon4SrcWidth = (uint)mon4SrcWidth, mon4SrcHeight = (uint)mon4SrcHeight
+                };
+                var mappedConstants = m_context.MapSubresource(m_gpuPanoramicConstantBuffer, 0, MapMode.WriteDiscard, MapFlags.None);
+                Utilities.Write(mappedConstants.DataPointer, ref constants);
+                m_context.UnmapSubresource(m_gpuPanoramicConstantBuffer, 0);
+
+                // Nearest-neighbour and bilinear share the bilinear kernels, as in the multi-monitor
+                // composite.
+                ComputeShader shaderToUse;
+                switch (scalingMode)
+                {
+                    case ScalingMode.Bicubic:
+                        shaderToUse = yuv ? m_csPanoramicCompositeYUVBicubic : m_csPanoramicCompositeBicubic;
+                        break;
+                    case ScalingMode.Lanczos:
+                        shaderToUse = yuv ? m_csPanoramicCompositeYUVLanczos : m_csPanoramicCompositeLanczos;
+                        break;
+                    default:
+                        shaderToUse = yuv ? m_csPanoramicCompositeYUV : m_csPanoramicComposite;
+                        break;
+                }
+
+                var outputTexture = yuv ? m_gpuOutputTextureYUV_MM : m_gpuOutputTexture_MM;
+                var stagingTexture = yuv ? m_gpuStagingTextureYUV_MM : m_gpuStagingTexture_MM;
+                m_context.ComputeShader.Set(shaderToUse);
+                m_context.ComputeShader.SetConstantBuffer(0, m_gpuPanoramicConstantBuffer);
+                m_context.ComputeShader.SetShaderResource(0, srv1);
+                m_context.ComputeShader.SetShaderResource(1, srv2);
+                m_context.ComputeShader.SetShaderResource(2, srv3);
+                m_context.ComputeShader.SetShaderResource(3, srv4);
+                m_context.ComputeShader.SetUnorderedAccessView(0, yuv ? m_gpuOutputUAV_YUV_MM : m_gpuOutputUAV_MM);
+                m_context.ComputeShader.SetSampler(0, m_gpuSamplerState);
+                m_context.Dispatch((texelWidth + 15) / 16, (destHeight + 15) / 16, 1);
+
+                m_context.CopyResource(outputTexture, stagingTexture);
+                m_context.Flush();
+
+                var mapped = m_context.MapSubresource(stagingTexture, 0, MapMode.Read, MapFlags.None);
+                try
+                {
+                    using (var access = new SignalGenerator.BufferAccess(destFrame))
+                    {
+                        IntPtr destPtr = access.FrameBytePtr;
+                        if (destPtr == IntPtr.Zero)
+                            return false;
+
+                        byte* src = (byte*)mapped.DataPointer;
+                        byte* dst = (byte*)destPtr;
+                        int rowBytes = Math.Min(mapped.RowPitch, destRowBytes);
+                        for (int y = 0; y < destHeight; y++)
+                            System.Buffer.MemoryCopy(src + y * mapped.RowPitch, dst + y * destRowBytes, destRowBytes, rowBytes);
+                    }
+                    m_gpuCaptureCount++;
+                    return true;
+                }
+                finally
+                {
+                    m_context.UnmapSubresource(stagingTexture, 0);
+                }
+            }
+            catch (Exception ex)
+            {
+                Debug.LogError($"GPU panoramic composite failed: {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// (Re)creates an R32_UInt output texture with its view and a staging twin for reading it
+        /// back, when the size changes.
+        /// </summary>
+        private void EnsureComposeTextures(ref Texture2D output, ref UnorderedAccessView outputUAV, ref Texture2D staging, int width, int height)
+        {
+            if (output != null && output.Description.Width == width && output.Description.Height == height)
+                return;
+
+            outputUAV?.Dispose();
+            output?.Dispose();
+            staging?.Dispose();
+
+            var desc = new Texture2DDescription
+            {
+                Width = width,
+                Height = height,
+                MipLevels = 1,
+                ArraySize = 1,
+                Format = Format.R32_UInt,
+                SampleDescription = new SampleDescription(1, 0),
+                Usage = ResourceUsage.Default,
+                BindFlags = BindFlags.UnorderedAccess,
+                CpuAccessFlags = CpuAccessFlags.None,
+                OptionFlags = ResourceOptionFlags.None
+            };
+            output = new Texture2D(m_device, desc);
+            outputUAV = new UnorderedAccessView(m_device, output);
+            desc.Usage = ResourceUsage.Staging;
+            desc.BindFlags = BindFlags.None;
+            desc.CpuAccessFlags = CpuAccessFlags.Read;
+            staging = new Texture2D(m_device, desc);
+        }
     }
 }

@@ -967,5 +967,40 @@ namespace ScreenLink
                 // Silently fail if cursor drawing fails
             }
         }
+
+        /// <summary>
+        /// Same-size BGRA to UYVY with the arithmetic of ConvertBGRAToUYVYScaled: luma per pixel,
+        /// one Cb and Cr per pair from the pair's average, clamped to video range.
+        /// </summary>
+        private unsafe void ConvertBGRAToUYVY(byte* src, byte* dst, int width, int height, int srcPitch, int dstPitch)
+        {
+            Parallel.For(0, height, y =>
+            {
+                byte* srcRow = src + y * srcPitch;
+                byte* dstRow = dst + y * dstPitch;
+
+                for (int x = 0; x < width; x += 2)
+                {
+                    byte* px1 = srcRow + x * 4;
+                    // An odd width repeats the last pixel, as the scaled conversion does.
+                    byte* px2 = (x + 1 < width) ? px1 + 4 : px1;
+
+                    int y1 = 16 + ((13933 * px1[2] + 46871 * px1[1] + 4732 * px1[0] + 32768) >> 16);
+                    int y2 = 16 + ((13933 * px2[2] + 46871 * px2[1] + 4732 * px2[0] + 32768) >> 16);
+
+                    int avgB = (px1[0] + px2[0] + 1) >> 1;
+                    int avgG = (px1[1] + px2[1] + 1) >> 1;
+                    int avgR = (px1[2] + px2[2] + 1) >> 1;
+
+                    int u = 128 + ((-7508 * avgR - 25259 * avgG + 32767 * avgB + 32768) >> 16);
+                    int v = 128 + ((32767 * avgR - 29763 * avgG - 3004 * avgB + 32768) >> 16);
+
+                    dstRow[x * 2] = (byte)Math.Max(16, Math.Min(240, u));
+                    dstRow[x * 2 + 1] = (byte)Math.Max(16, Math.Min(235, y1));
+                    dstRow[x * 2 + 2] = (byte)Math.Max(16, Math.Min(240, v));
+                    dstRow[x * 2 + 3] = (byte)Math.Max(16, Math.Min(235, y2));
+                }
+            });
+        }
     }
 }

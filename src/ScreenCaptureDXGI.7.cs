@@ -988,5 +988,87 @@ namespace ScreenLink
                 Cleanup();
             }
         }
+
+        /// <summary>
+        /// Draws the live cursor into a multi-monitor ARGB composite: the cursor goes on the first
+        /// monitor whose desktop area holds it, at its place in that monitor's region of the frame
+        /// and scaled with it. Any failure leaves the frame without a cursor.
+        /// </summary>
+        public void DrawCursorOnMultiMonitorARGB(DeckLinkAPI.IDeckLinkVideoFrame frame,
+            int mon1Left, int mon1Top, int src1Width, int src1Height, int x1, int y1, int w1, int h1,
+            int mon2Left, int mon2Top, int src2Width, int src2Height, int x2, int y2, int w2, int h2,
+            int mon3Left, int mon3Top, int src3Width, int src3Height, int x3, int y3, int w3, int h3,
+            int mon4Left, int mon4Top, int src4Width, int src4Height, int x4, int y4, int w4, int h4,
+            int monitorCount)
+        {
+            DrawCursorOnMultiMonitor(frame, false, monitorCount, new[] {
+                mon1Left, mon1Top, src1Width, src1Height, x1, y1, w1, h1,
+                mon2Left, mon2Top, src2Width, src2Height, x2, y2, w2, h2,
+                mon3Left, mon3Top, src3Width, src3Height, x3, y3, w3, h3,
+                mon4Left, mon4Top, src4Width, src4Height, x4, y4, w4, h4 });
+        }
+
+        /// <summary>
+        /// The UYVY twin of DrawCursorOnMultiMonitorARGB.
+        /// </summary>
+        public void DrawCursorOnMultiMonitorUYVY(DeckLinkAPI.IDeckLinkVideoFrame frame,
+            int mon1Left, int mon1Top, int src1Width, int src1Height, int x1, int y1, int w1, int h1,
+            int mon2Left, int mon2Top, int src2Width, int src2Height, int x2, int y2, int w2, int h2,
+            int mon3Left, int mon3Top, int src3Width, int src3Height, int x3, int y3, int w3, int h3,
+            int mon4Left, int mon4Top, int src4Width, int src4Height, int x4, int y4, int w4, int h4,
+            int monitorCount)
+        {
+            DrawCursorOnMultiMonitor(frame, true, monitorCount, new[] {
+                mon1Left, mon1Top, src1Width, src1Height, x1, y1, w1, h1,
+                mon2Left, mon2Top, src2Width, src2Height, x2, y2, w2, h2,
+                mon3Left, mon3Top, src3Width, src3Height, x3, y3, w3, h3,
+                mon4Left, mon4Top, src4Width, src4Height, x4, y4, w4, h4 });
+        }
+
+        /// <summary>
+        /// monitors holds eight values a monitor: desktop left and top, source width and height,
+        /// and the region x, y, width and height it fills in the frame.
+        /// </summary>
+        private unsafe void DrawCursorOnMultiMonitor(DeckLinkAPI.IDeckLinkVideoFrame frame, bool isUYVY, int monitorCount, int[] monitors)
+        {
+            try
+            {
+                CURSORINFO cursorInfo = new CURSORINFO();
+                cursorInfo.cbSize = Marshal.SizeOf(typeof(CURSORINFO));
+                if (!GetCursorInfo(ref cursorInfo) || (cursorInfo.flags & CURSOR_SHOWING) == 0)
+                    return;
+
+                for (int i = 0; i < Math.Min(monitorCount, 4); i++)
+                {
+                    int left = monitors[i * 8], top = monitors[i * 8 + 1];
+                    int srcWidth = monitors[i * 8 + 2], srcHeight = monitors[i * 8 + 3];
+                    int localX = cursorInfo.ptScreenPos.x - left;
+                    int localY = cursorInfo.ptScreenPos.y - top;
+                    if (srcWidth <= 0 || srcHeight <= 0 || localX < 0 || localY < 0 || localX >= srcWidth || localY >= srcHeight)
+                        continue;
+
+                    float scaleX = (float)monitors[i * 8 + 6] / srcWidth;
+                    float scaleY = (float)monitors[i * 8 + 7] / srcHeight;
+                    int cursorX = monitors[i * 8 + 4] + (int)(localX * scaleX);
+                    int cursorY = monitors[i * 8 + 5] + (int)(localY * scaleY);
+
+                    using (var access = new SignalGenerator.BufferAccess(frame))
+                    {
+                        byte* buffer = (byte*)access.FrameBytePtr;
+                        if (buffer == null)
+                            return;
+                        if (isUYVY)
+                            DrawCursorAtPositionUYVYScaled(buffer, frame.GetWidth(), frame.GetHeight(), frame.GetRowBytes(), cursorX, cursorY, cursorInfo.hCursor, scaleX * m_cursorScale);
+                        else
+                            DrawCursorAtPositionScaled(buffer, frame.GetWidth(), frame.GetHeight(), frame.GetRowBytes(), cursorX, cursorY, cursorInfo.hCursor, scaleX * m_cursorScale, true);
+                    }
+                    return;
+                }
+            }
+            catch
+            {
+                // Fail silently
+            }
+        }
     }
 }

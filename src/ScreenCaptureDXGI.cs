@@ -85,18 +85,11 @@ namespace ScreenLink
         private bool m_needsScaling = false;  // True if source != output size
         
         // Cursor settings
-        private bool m_captureCursor = false;
-        /// <summary>
-        /// Never below 1.0, because Initialize uses Max(1, outputHeight / 1080). A 720-line output
-        /// keeps 1.0 and 2160 lines give 2.0.
-        /// </summary>
-        private float m_cursorScale = 1.0f;  // Scale factor for large displays (1.0 = 1080p baseline)
         private bool m_cursorDebugLogged = false;
         
         // GPU-ACCELERATED CAPTURE
         #region GPU Acceleration Code (SharpDX)
         
-        private bool m_useGpuAcceleration = false;
         private bool m_gpuAccelAvailable = false;
         private int m_gpuCaptureCount = 0;
         private int m_cpuCaptureCount = 0;
@@ -128,7 +121,6 @@ namespace ScreenLink
         private Buffer m_gpuConstantBuffer;
         
         // Scaling Mode
-        private ScalingMode m_scalingMode = ScalingMode.Smart;
         /// <summary>
         /// The shader objects for every mode are created during GPU initialisation whatever this
         /// value is, so changing it does not need a reinitialise.
@@ -141,7 +133,6 @@ namespace ScreenLink
 
         // Multi-monitor filter mode - controls GPU filtering when compositing multiple monitors
         // Default is Bilinear for better performance with 3D rendering
-        private ScalingMode m_multiMonitorScalingMode = ScalingMode.Bilinear;
         public ScalingMode MultiMonitorScalingMode 
         { 
             get { return m_multiMonitorScalingMode; }
@@ -173,6 +164,64 @@ namespace ScreenLink
         private ShaderResourceView m_gpuCapturedSRV;
         private SamplerState m_gpuSamplerState;
         
+        private SamplerState m_gpuPointSamplerState;
+        private ShaderResourceView m_gpuInputSRV;
+
+        // Multi-monitor and panoramic composite resources: one source texture per monitor, and
+        // output and staging textures at the frame size (_MM), ARGB and 2vuy
+        private Texture2D m_gpuMonitor1Texture;
+        private Texture2D m_gpuMonitor2Texture;
+        private Texture2D m_gpuMonitor3Texture;
+        private Texture2D m_gpuMonitor4Texture;
+        private ShaderResourceView m_gpuMonitor1SRV;
+        private ShaderResourceView m_gpuMonitor2SRV;
+        private ShaderResourceView m_gpuMonitor3SRV;
+        private ShaderResourceView m_gpuMonitor4SRV;
+        private Texture2D m_gpuOutputTexture_MM;
+        private UnorderedAccessView m_gpuOutputUAV_MM;
+        private Texture2D m_gpuStagingTexture_MM;
+        private Texture2D m_gpuOutputTextureYUV_MM;
+        private UnorderedAccessView m_gpuOutputUAV_YUV_MM;
+        private Texture2D m_gpuStagingTextureYUV_MM;
+        private Buffer m_gpuMultiMonitorConstantBuffer;
+        private Buffer m_gpuPanoramicConstantBuffer;
+        private ComputeShader m_csMultiMonitorComposite;
+        private ComputeShader m_csMultiMonitorCompositeYUV;
+        private ComputeShader m_csMultiMonitorCompositeBicubic;
+        private ComputeShader m_csMultiMonitorCompositeYUVBicubic;
+        private ComputeShader m_csMultiMonitorCompositeLanczos;
+        private ComputeShader m_csMultiMonitorCompositeYUVLanczos;
+        private ComputeShader m_csPanoramicComposite;
+        private ComputeShader m_csPanoramicCompositeYUV;
+        private ComputeShader m_csPanoramicCompositeBicubic;
+        private ComputeShader m_csPanoramicCompositeYUVBicubic;
+        private ComputeShader m_csPanoramicCompositeLanczos;
+        private ComputeShader m_csPanoramicCompositeYUVLanczos;
+        private static byte[] s_bytecodePanoramicBilinear;
+        private static byte[] s_bytecodePanoramicBilinearYUV;
+        private static byte[] s_bytecodePanoramicBicubic;
+        private static byte[] s_bytecodePanoramicBicubicYUV;
+        private static byte[] s_bytecodePanoramicLanczos;
+        private static byte[] s_bytecodePanoramicLanczosYUV;
+        private bool m_gpuFirstMultiMonitorLogged = false;
+        private bool m_gpuFirstMultiMonitorLoggedYUV = false;
+
+        // Capture resources of the CPU path: a staging texture for a region, and the bilinear
+        // lookup tables (byte offsets of the two source columns and rows, and their weights)
+        private Texture2D m_scaledTexture;
+        private Texture2D m_regionStagingTexture;
+        private int m_regionStagingWidth;
+        private int m_regionStagingHeight;
+        private int m_srcPitch;
+        private int[] m_srcX0;
+        private int[] m_srcX1;
+        private int[] m_srcY0;
+        private int[] m_srcY1;
+        private float[] m_xLerp;
+        private float[] m_yLerp;
+        private bool m_lastLoggedPassthrough;
+        private ScalingMode? m_lastLoggedScalingMode;
+
         // Pre-computed resources
         private static ushort[] s_8to10_SMPTE;
         private static ushort[] s_8to12_Full;
@@ -800,21 +849,80 @@ void main(uint3 DTid : SV_DispatchThreadID)
     gOutput[DTid.xy] = pixel;
 }";
 
+        /// <summary>
+        /// 1:1 copy for a source the size of the output: each thread loads its own pixel and
+        /// writes it opaque as A, R, G, B bytes.
+        /// </summary>
+        private const string kComputeShaderBGRAtoARGBPassthrough = @"
+Texture2D<float4> gCaptured : register(t0);
+RWTexture2D<uint> gOutput : register(u0);
+
+cbuffer Constants : register(b0)
+{
+    uint srcWidth;
+    uint srcHeight;
+    uint dstWidth;
+    uint dstHeight;
+    float xRatio;
+    float yRatio;
+    float2 padding;
+};
+
+[numthreads(16, 16, 1)]
+void main(uint3 DTid : SV_DispatchThreadID)
+{
+    if (DTid.x >= dstWidth || DTid.y >= dstHeight) return;
+    float4 bgra = gCaptured[DTid.xy];
+    uint r = uint(bgra.r * 255.0f + 0.5f);
+    uint g = uint(bgra.g * 255.0f + 0.5f);
+    uint b = uint(bgra.b * 255.0f + 0.5f);
+    gOutput[DTid.xy] = 0xFF | (r << 8) | (g << 16) | (b << 24);
+}";
+
+        /// <summary>
+        /// 1:1 UYVY for a source the size of the output: one thread per pixel pair of the
+        /// half-width texture, BT.709 video range, chroma from the pair's average, bytes U, Y0, V,
+        /// Y1 as in the multi-monitor composite.
+        /// </summary>
+        private const string kComputeShaderBGRAtoUYVYPassthrough = @"
+Texture2D<float4> gCaptured : register(t0);
+RWTexture2D<uint> gOutput : register(u0);
+
+cbuffer Constants : register(b0)
+{
+    uint srcWidth;
+    uint srcHeight;
+    uint dstWidth;
+    uint dstHeight;
+    float xRatio;
+    float yRatio;
+    float2 padding;
+};
+
+static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f);
+static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f);
+static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f);
+
+[numthreads(16, 16, 1)]
+void main(uint3 DTid : SV_DispatchThreadID)
+{
+    uint x = DTid.x * 2;
+    if (x >= dstWidth || DTid.y >= dstHeight) return;
+    float3 rgb0 = gCaptured[uint2(x, DTid.y)].rgb;
+    float3 rgb1 = gCaptured[uint2(min(x + 1, dstWidth - 1), DTid.y)].rgb;
+    float3 rgbAvg = (rgb0 + rgb1) * 0.5f;
+    float y0 = clamp(16.0f/255.0f + dot(rgb0, yCoeff), 16.0f/255.0f, 235.0f/255.0f);
+    float y1 = clamp(16.0f/255.0f + dot(rgb1, yCoeff), 16.0f/255.0f, 235.0f/255.0f);
+    float u = clamp(128.0f/255.0f + dot(rgbAvg, uCoeff), 16.0f/255.0f, 240.0f/255.0f);
+    float v = clamp(128.0f/255.0f + dot(rgbAvg, vCoeff), 16.0f/255.0f, 240.0f/255.0f);
+    uint ub = uint(u * 255.0f + 0.5f);
+    uint y0b = uint(y0 * 255.0f + 0.5f);
+    uint vb = uint(v * 255.0f + 0.5f);
+    uint y1b = uint(y1 * 255.0f + 0.5f);
+    gOutput[DTid.xy] = ub | (y0b << 8) | (vb << 16) | (y1b << 24);
+}";
+
         #endregion
-        
-        // Scaling mode enum
-        public enum ScalingMode
-        {
-            /// <summary>
-            /// Members take the implicit values 0 to 4 in the order listed, so reordering changes
-            /// any stored integer value.
-            /// </summary>
-            Lanczos,        // Highest Quality (Lanczos-3)
-            Bicubic,        // Moderate Quality (Bicubic)
-            Smart,          // Adaptive
-            Bilinear,       // High-quality bilinear
-            Point           // Ultra-fast Point sampling
-        }
         
         // Screen capture resources
         private Device m_device;
@@ -849,7 +957,6 @@ void main(uint3 DTid : SV_DispatchThreadID)
         private OutputPixelFormat m_outputFormat = OutputPixelFormat.ARGB8;
         
         // Disposal flags
-        private bool m_ownsDevice = true;
         private bool m_disposed = false;
         
         public bool IsDisposed => m_disposed;
