@@ -64,8 +64,8 @@ namespace ScreenLink
                 ComputeShader shaderToUse;
                 string shaderModeName;
 
-                // The sampler is the same for every mode; the chosen shader alone decides how
-                // pixels are filtered.
+                // Nearest-neighbour samples through the point sampler; the other shaders load
+                // texels themselves or filter linearly.
                 if (!m_needsScaling)
                 {
                     // Passthrough: no scaling needed, use dedicated passthrough shader
@@ -81,6 +81,7 @@ namespace ScreenLink
                         case ScalingMode.NearestNeighbor:
                             shaderToUse = m_csConvertScalePoint;
                             shaderModeName = "NearestNeighbor";
+                            samplerToUse = m_gpuPointSamplerState;
                             break;
                         case ScalingMode.Bicubic:
                             shaderToUse = m_csConvertScaleBicubic;
@@ -257,6 +258,7 @@ namespace ScreenLink
                         case ScalingMode.NearestNeighbor:
                             shaderToUse = m_csConvertScaleYUVPoint;
                             shaderModeName = "NearestNeighbor";
+                            samplerToUse = m_gpuPointSamplerState;
                             break;
                         case ScalingMode.Bicubic:
                             shaderToUse = m_csConvertScaleYUVBicubic;

@@ -299,7 +299,7 @@ static const uint SMPTE[256] = {
     255,255,255,255,255,255,255,255,255,255,255,255,255,255,255,255,255,255,255
 };
 
-[numthreads(8, 8, 1)]
+[numthreads(16, 16, 1)]
 void main(uint3 DTid : SV_DispatchThreadID)
 {
     if (DTid.x >= dstWidth || DTid.y >= dstHeight) return;
@@ -313,12 +313,12 @@ void main(uint3 DTid : SV_DispatchThreadID)
     if (xRatio == 1.0 && yRatio == 1.0 && srcWidth == dstWidth && srcHeight == dstHeight)
     {
         float4 bgra = gCaptured[DTid.xy];
-        uint8_t a = uint8_t(bgra.a * 255.0 + 0.5);
-        uint8_t r = uint8_t(bgra.r * 255.0 + 0.5);
-        uint8_t g = uint8_t(bgra.g * 255.0 + 0.5);
-        uint8_t b = uint8_t(bgra.b * 255.0 + 0.5);
+        uint a = uint(bgra.a * 255.0 + 0.5);
+        uint r = uint(bgra.r * 255.0 + 0.5);
+        uint g = uint(bgra.g * 255.0 + 0.5);
+        uint b = uint(bgra.b * 255.0 + 0.5);
         
-        uint pixel = (uint(a) << 24) | (uint(r) << 16) | (uint(g) << 8) | uint(b);
+        uint pixel = uint(a) | (uint(r) << 8) | (uint(g) << 16) | (uint(b) << 24);
         gOutput[DTid.xy] = pixel;
         return;
     }
@@ -331,13 +331,13 @@ void main(uint3 DTid : SV_DispatchThreadID)
     if (xScaled >= srcWidth || yScaled >= srcHeight) return;
     
     float4 bgra = gCaptured[int2(xScaled, yScaled)];
-    uint8_t alpha = uint8_t(bgra.a * 255.0 + 0.5);
-    uint8_t red = uint8_t(bgra.r * 255.0 + 0.5);
-    uint8_t green = uint8_t(bgra.g * 255.0 + 0.5);
-    uint8_t blue = uint8_t(bgra.b * 255.0 + 0.5);
+    uint alpha = uint(bgra.a * 255.0 + 0.5);
+    uint red = uint(bgra.r * 255.0 + 0.5);
+    uint green = uint(bgra.g * 255.0 + 0.5);
+    uint blue = uint(bgra.b * 255.0 + 0.5);
     
     // 8-bit ARGB output
-    uint pixel = (uint(alpha) << 24) | (uint(red) << 16) | (uint(green) << 8) | uint(blue);
+    uint pixel = uint(alpha) | (uint(red) << 8) | (uint(green) << 16) | (uint(blue) << 24);
     gOutput[DTid.xy] = pixel;
 }";
 
@@ -364,7 +364,7 @@ cbuffer Constants : register(b0)
 };
 
 // Full-range 8-bit BT.709 YUV conversion
-[numthreads(8, 8, 1)]
+[numthreads(16, 16, 1)]
 void main(uint3 DTid : SV_DispatchThreadID)
 {
     if (DTid.x >= dstWidth || DTid.y >= dstHeight) return;
@@ -379,21 +379,21 @@ void main(uint3 DTid : SV_DispatchThreadID)
         half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
         half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
         half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-        float xx_px0 = (float(y_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
-        float uu_px0 = (float(u_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
-        float vv_px0 = (float(v_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
+        float xx_px0 = (float(y_px0) * (255.0f / 256.0f));
+        float uu_px0 = (float(u_px0) * (255.0f / 256.0f));
+        float vv_px0 = (float(v_px0) * (255.0f / 256.0f));
         
         half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
         half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
         half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-        float xx_px1 = (float(y_px1) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
+        float xx_px1 = (float(y_px1) * (255.0f / 256.0f));
         
         uint u_final = uint(uu_px0 * 255.0f + 0.5f);
         uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
         uint v_final = uint(vv_px0 * 255.0f + 0.5f);
         uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
         
-        uint temp = (u_final << 24) | (y0_final << 16) | (v_final << 8) | y1_final;
+        uint temp = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
         gOutput[DTid.xy] = temp;
         return;
     }
@@ -414,32 +414,31 @@ void main(uint3 DTid : SV_DispatchThreadID)
     half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
     half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
     half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-    float xx_px0 = (float(y_px0) * (219.0f / 256.0f)) + (224.0f / 256.0f / 2.0f);
-    float uu_px0 = (float(u_px0) * (224.0f / 256.0f)) + (224.0f / 256.0f / 2.0f);
-    float vv_px0 = (float(v_px0) * (224.0f / 256.0f)) + (224.0f / 256.0f / 2.0f);
+    float xx_px0 = (float(y_px0) * (219.0f / 256.0f)) + (16.0f / 256.0f);
+    float uu_px0 = (float(u_px0) * (224.0f / 256.0f)) + (16.0f / 256.0f);
+    float vv_px0 = (float(v_px0) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     
     half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
     half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
     half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-    float xx_px1 = (float(y_px1) * (219.0f / 256.0f)) + (224.0f / 256.0f / 2.0f);
-    float uu_px1 = (float(u_px1) * (224.0f / 256.0f)) + (224.0f / 256.0f / 2.0f);
-    float vv_px1 = (float(v_px1) * (224.0f / 256.0f)) + (224.0f / 256.0f / 2.0f);
+    float xx_px1 = (float(y_px1) * (219.0f / 256.0f)) + (16.0f / 256.0f);
+    float uu_px1 = (float(u_px1) * (224.0f / 256.0f)) + (16.0f / 256.0f);
+    float vv_px1 = (float(v_px1) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     
-    // Average chroma and pack as 10-bit values
-    uint u_final = uint(((uu_px0 + uu_px1) / 2.0f) * 1023.0f + 0.5f);
-    uint y0_final = uint(xx_px0 * 1023.0f + 0.5f);
-    uint v_final = uint(((vv_px0 + vv_px1) / 2.0f) * 1023.0f + 0.5f);
-    uint y1_final = uint(xx_px1 * 1023.0f + 0.5f);
+    // Average chroma and pack as 8-bit values
+    uint u_final = uint(((uu_px0 + uu_px1) / 2.0f) * 255.0f + 0.5f);
+    uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
+    uint v_final = uint(((vv_px0 + vv_px1) / 2.0f) * 255.0f + 0.5f);
+    uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
     
-    uint pixel = (u_final << 22) | (y0_final << 12) | (v_final << 2) | (y1_final >> 8);
+    uint pixel = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
     gOutput[DTid.xy] = pixel;
 }";
 
         /// <summary>
         /// Samples through whatever sampler is bound at s0, using the output pixel centre as UV.
         /// The filtering therefore follows that sampler, and xRatio and yRatio are not used. It
-        /// packs A, R, G, B from the high byte to the low, which in little-endian memory is B, G,
-        /// R, A.
+        /// packs A, R, G, B from the low byte to the high, the frame's byte order.
         /// </summary>
         private const string kComputeShaderBGRAtoARGBPoint = @"
 Texture2D<float4> gCaptured : register(t0);
@@ -457,24 +456,24 @@ cbuffer Constants : register(b0)
     float2 padding;
 };
 
-[numthreads(8, 8, 1)]
+[numthreads(16, 16, 1)]
 void main(uint3 DTid : SV_DispatchThreadID)
 {
     if (DTid.x >= dstWidth || DTid.y >= dstHeight) return;
     float2 uv = float2((float(DTid.x) + 0.5f) / float(dstWidth), (float(DTid.y) + 0.5f) / float(dstHeight));
     float4 bgra = gCaptured.SampleLevel(gSampler, uv, 0);
-    uint8_t alpha = uint8_t(bgra.a * 255.0 + 0.5);
-    uint8_t red = uint8_t(bgra.r * 255.0 + 0.5);
-    uint8_t green = uint8_t(bgra.g * 255.0 + 0.5);
-    uint8_t blue = uint8_t(bgra.b * 255.0 + 0.5);
-    uint pixel = (uint(alpha) << 24) | (uint(red) << 16) | (uint(green) << 8) | uint(blue);
+    uint alpha = uint(bgra.a * 255.0 + 0.5);
+    uint red = uint(bgra.r * 255.0 + 0.5);
+    uint green = uint(bgra.g * 255.0 + 0.5);
+    uint blue = uint(bgra.b * 255.0 + 0.5);
+    uint pixel = uint(alpha) | (uint(red) << 8) | (uint(green) << 16) | (uint(blue) << 24);
     gOutput[DTid.xy] = pixel;
 }";
 
         /// <summary>
         /// Uses the same UV sampling for both pixels of a pair, 2x and 2x+1. Chroma comes from the
-        /// first pixel only, and the four 8-bit values are packed U, Y0, V, Y1 from the high byte
-        /// to the low.
+        /// first pixel only, and the four 8-bit values are packed U, Y0, V, Y1 from the low byte
+        /// to the high.
         /// </summary>
         private const string kComputeShaderBGRAtoUYVYPoint = @"
 Texture2D<float4> gCaptured : register(t0);
@@ -492,7 +491,7 @@ cbuffer Constants : register(b0)
     float2 padding;
 };
 
-[numthreads(8, 8, 1)]
+[numthreads(16, 16, 1)]
 void main(uint3 DTid : SV_DispatchThreadID)
 {
     if (DTid.x >= dstWidth || DTid.y >= dstHeight) return;
@@ -505,21 +504,21 @@ void main(uint3 DTid : SV_DispatchThreadID)
     half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
     half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
     half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-    float xx_px0 = (float(y_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
-    float uu_px0 = (float(u_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
-    float vv_px0 = (float(v_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
+    float xx_px0 = (float(y_px0) * (255.0f / 256.0f));
+    float uu_px0 = (float(u_px0) * (255.0f / 256.0f));
+    float vv_px0 = (float(v_px0) * (255.0f / 256.0f));
     
     half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
     half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
     half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-    float xx_px1 = (float(y_px1) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
+    float xx_px1 = (float(y_px1) * (255.0f / 256.0f));
     
     uint u_final = uint(uu_px0 * 255.0f + 0.5f);
     uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
     uint v_final = uint(vv_px0 * 255.0f + 0.5f);
     uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
     
-    uint temp = (u_final << 24) | (y0_final << 16) | (v_final << 8) | y1_final;
+    uint temp = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
     gOutput[DTid.xy] = temp;
 }";
 
@@ -538,17 +537,14 @@ cbuffer Constants : register(b0) {
     float xRatio; float yRatio; float2 padding;
 };
 
-float3 cubic(float x) {
-    float a = -0.5;
-    float3 f = float3(x, x*x, x*x*x);
-    return float3(
-        (a * (2.0 * f.x - 4.0 * f.y + 8.0)) / 2.0,
-        (-(a+2.0) * f.x + 3.0 * f.y + f.y + f.y - f.z - f.z + f.z) / 2.0,
-        (f.z - f.y) / 2.0
-    );
+// Catmull-Rom (a = -0.5) weights of the taps at -1, 0, 1 and 2 for fraction x
+float4 cubic(float x) {
+    float x2 = x * x;
+    float x3 = x2 * x;
+    return float4(-0.5 * x3 + x2 - 0.5 * x, 1.5 * x3 - 2.5 * x2 + 1.0, -1.5 * x3 + 2.0 * x2 + 0.5 * x, 0.5 * x3 - 0.5 * x2);
 }
 
-[numthreads(8, 8, 1)]
+[numthreads(16, 16, 1)]
 void main(uint3 DTid : SV_DispatchThreadID)
 {
     if (DTid.x >= dstWidth || DTid.y >= dstHeight) return;
@@ -576,20 +572,20 @@ void main(uint3 DTid : SV_DispatchThreadID)
     float4 c23 = gCaptured[pos + int2( 1,  2)];
     float4 c33 = gCaptured[pos + int2( 2,  2)];
 
-    float3 k0 = cubic(offset.x);
-    float3 k1 = cubic(offset.y);
+    float4 k0 = cubic(offset.x);
+    float4 k1 = cubic(offset.y);
     
-    float4 res = (mul(float4(c00, c10), float4(k0.x, k0.y, k0.z, 1.0)) * float4(k1.x, k1.x, k1.x, 1.0)) +
-                 (mul(float4(c01, c11), float4(k0.x, k0.y, k0.z, 1.0)) * float4(k1.y, k1.y, k1.y, 1.0)) +
-                 (mul(float4(c02, c12), float4(k0.x, k0.y, k0.z, 1.0)) * float4(k1.z, k1.z, k1.z, 1.0));
+    float4 res = (c00 * k0.x + c10 * k0.y + c20 * k0.z + c30 * k0.w) * k1.x +
+                 (c01 * k0.x + c11 * k0.y + c21 * k0.z + c31 * k0.w) * k1.y +
+                 (c02 * k0.x + c12 * k0.y + c22 * k0.z + c32 * k0.w) * k1.z;
     
-    float4 bgra = mul(float4(c03, c13), float4(k0.x, k0.y, k0.z, 1.0)) * k1.z + res;
+    float4 bgra = (c03 * k0.x + c13 * k0.y + c23 * k0.z + c33 * k0.w) * k1.w + res;
     
-    uint8_t alpha = uint8_t(saturate(bgra.a) * 255.0 + 0.5);
-    uint8_t red = uint8_t(saturate(bgra.r) * 255.0 + 0.5);
-    uint8_t green = uint8_t(saturate(bgra.g) * 255.0 + 0.5);
-    uint8_t blue = uint8_t(saturate(bgra.b) * 255.0 + 0.5);
-    gOutput[DTid.xy] = (uint(alpha) << 24) | (uint(red) << 16) | (uint(green) << 8) | uint(blue);
+    uint alpha = uint(saturate(bgra.a) * 255.0 + 0.5);
+    uint red = uint(saturate(bgra.r) * 255.0 + 0.5);
+    uint green = uint(saturate(bgra.g) * 255.0 + 0.5);
+    uint blue = uint(saturate(bgra.b) * 255.0 + 0.5);
+    gOutput[DTid.xy] = uint(alpha) | (uint(red) << 8) | (uint(green) << 16) | (uint(blue) << 24);
 }";
 
         /// <summary>
@@ -606,17 +602,14 @@ cbuffer Constants : register(b0) {
     float xRatio; float yRatio; float2 padding;
 };
 
-float3 cubic(float x) {
-    float a = -0.5;
-    float3 f = float3(x, x*x, x*x*x);
-    return float3(
-        (a * (2.0 * f.x - 4.0 * f.y + 8.0)) / 2.0,
-        (-(a+2.0) * f.x + 3.0 * f.y + f.y + f.y - f.z - f.z + f.z) / 2.0,
-        (f.z - f.y) / 2.0
-    );
+// Catmull-Rom (a = -0.5) weights of the taps at -1, 0, 1 and 2 for fraction x
+float4 cubic(float x) {
+    float x2 = x * x;
+    float x3 = x2 * x;
+    return float4(-0.5 * x3 + x2 - 0.5 * x, 1.5 * x3 - 2.5 * x2 + 1.0, -1.5 * x3 + 2.0 * x2 + 0.5 * x, 0.5 * x3 - 0.5 * x2);
 }
 
-[numthreads(8, 8, 1)]
+[numthreads(16, 16, 1)]
 void main(uint3 DTid : SV_DispatchThreadID)
 {
     if (DTid.x >= dstWidth || DTid.y >= dstHeight) return;
@@ -634,9 +627,9 @@ void main(uint3 DTid : SV_DispatchThreadID)
     float4 c02 = gCaptured[pos0 + int2(-1,  1)]; float4 c12 = gCaptured[pos0 + int2( 0,  1)]; float4 c22 = gCaptured[pos0 + int2( 1,  1)]; float4 c32 = gCaptured[pos0 + int2( 2,  1)];
     float4 c03 = gCaptured[pos0 + int2(-1,  2)]; float4 c13 = gCaptured[pos0 + int2( 0,  2)]; float4 c23 = gCaptured[pos0 + int2( 1,  2)]; float4 c33 = gCaptured[pos0 + int2( 2,  2)];
 
-    float3 k0 = cubic(offset0.x); float3 k1 = cubic(offset0.y);
-    float4 res0 = (mul(float4(c00, c10), float4(k0.x, k0.y, k0.z, 1.0)) * float4(k1.x, k1.x, k1.x, 1.0)) + (mul(float4(c01, c11), float4(k0.x, k0.y, k0.z, 1.0)) * float4(k1.y, k1.y, k1.y, 1.0)) + (mul(float4(c02, c12), float4(k0.x, k0.y, k0.z, 1.0)) * float4(k1.z, k1.z, k1.z, 1.0));
-    float4 px0_bgra = mul(float4(c03, c13), float4(k0.x, k0.y, k0.z, 1.0)) * k1.z + res0;
+    float4 k0 = cubic(offset0.x); float4 k1 = cubic(offset0.y);
+    float4 res0 = (c00 * k0.x + c10 * k0.y + c20 * k0.z + c30 * k0.w) * k1.x + (c01 * k0.x + c11 * k0.y + c21 * k0.z + c31 * k0.w) * k1.y + (c02 * k0.x + c12 * k0.y + c22 * k0.z + c32 * k0.w) * k1.z;
+    float4 px0_bgra = (c03 * k0.x + c13 * k0.y + c23 * k0.z + c33 * k0.w) * k1.w + res0;
 
     // Repeat for px1
     float2 coord1 = uv1 * texSize - 0.5f;
@@ -649,28 +642,28 @@ void main(uint3 DTid : SV_DispatchThreadID)
     c02 = gCaptured[pos1 + int2(-1,  1)]; c12 = gCaptured[pos1 + int2( 0,  1)]; c22 = gCaptured[pos1 + int2( 1,  1)]; c32 = gCaptured[pos1 + int2( 2,  1)];
     c03 = gCaptured[pos1 + int2(-1,  2)]; c13 = gCaptured[pos1 + int2( 0,  2)]; c23 = gCaptured[pos1 + int2( 1,  2)]; c33 = gCaptured[pos1 + int2( 2,  2)];
 
-    float3 k2 = cubic(offset1.x); float3 k3 = cubic(offset1.y);
-    float4 res1 = (mul(float4(c00, c10), float4(k2.x, k2.y, k2.z, 1.0)) * float4(k3.x, k3.x, k3.x, 1.0)) + (mul(float4(c01, c11), float4(k2.x, k2.y, k2.z, 1.0)) * float4(k3.y, k3.y, k3.y, 1.0)) + (mul(float4(c02, c12), float4(k2.x, k2.y, k2.z, 1.0)) * float4(k3.z, k3.z, k3.z, 1.0));
-    float4 px1_bgra = mul(float4(c03, c13), float4(k2.x, k2.y, k2.z, 1.0)) * k3.z + res1;
+    float4 k2 = cubic(offset1.x); float4 k3 = cubic(offset1.y);
+    float4 res1 = (c00 * k2.x + c10 * k2.y + c20 * k2.z + c30 * k2.w) * k3.x + (c01 * k2.x + c11 * k2.y + c21 * k2.z + c31 * k2.w) * k3.y + (c02 * k2.x + c12 * k2.y + c22 * k2.z + c32 * k2.w) * k3.z;
+    float4 px1_bgra = (c03 * k2.x + c13 * k2.y + c23 * k2.z + c33 * k2.w) * k3.w + res1;
     
     half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
     half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
     half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-    float xx_px0 = (float(y_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
-    float uu_px0 = (float(u_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
-    float vv_px0 = (float(v_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
+    float xx_px0 = (float(y_px0) * (255.0f / 256.0f));
+    float uu_px0 = (float(u_px0) * (255.0f / 256.0f));
+    float vv_px0 = (float(v_px0) * (255.0f / 256.0f));
     
     half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
     half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
     half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-    float xx_px1 = (float(y_px1) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
+    float xx_px1 = (float(y_px1) * (255.0f / 256.0f));
     
     uint u_final = uint(uu_px0 * 255.0f + 0.5f);
     uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
     uint v_final = uint(vv_px0 * 255.0f + 0.5f);
     uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
     
-    gOutput[DTid.xy] = (u_final << 24) | (y0_final << 16) | (v_final << 8) | y1_final;
+    gOutput[DTid.xy] = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
 }";
 
         // LANCZOS SHADERS (High Precision Downscaling)
@@ -697,7 +690,7 @@ float lanczos(float x, float taps) {
     return s;
 }
 
-[numthreads(8, 8, 1)]
+[numthreads(16, 16, 1)]
 void main(uint3 DTid : SV_DispatchThreadID)
 {
     if (DTid.x >= dstWidth || DTid.y >= dstHeight) return;
@@ -706,12 +699,12 @@ void main(uint3 DTid : SV_DispatchThreadID)
     if (xRatio == 1.0 && yRatio == 1.0 && srcWidth == dstWidth && srcHeight == dstHeight)
     {
         float4 bgra = gCaptured[DTid.xy];
-        uint8_t a = uint8_t(bgra.a * 255.0 + 0.5);
-        uint8_t r = uint8_t(bgra.r * 255.0 + 0.5);
-        uint8_t g = uint8_t(bgra.g * 255.0 + 0.5);
-        uint8_t b = uint8_t(bgra.b * 255.0 + 0.5);
+        uint a = uint(bgra.a * 255.0 + 0.5);
+        uint r = uint(bgra.r * 255.0 + 0.5);
+        uint g = uint(bgra.g * 255.0 + 0.5);
+        uint b = uint(bgra.b * 255.0 + 0.5);
         
-        uint pixel = (uint(a) << 24) | (uint(r) << 16) | (uint(g) << 8) | uint(b);
+        uint pixel = uint(a) | (uint(r) << 8) | (uint(g) << 16) | (uint(b) << 24);
         gOutput[DTid.xy] = pixel;
         return;
     }
@@ -738,12 +731,12 @@ void main(uint3 DTid : SV_DispatchThreadID)
     }
     
     float4 bgra = saturate(awgt / wtsum);
-    uint8_t alpha = uint8_t(bgra.a * 255.0 + 0.5);
-    uint8_t red = uint8_t(bgra.r * 255.0 + 0.5);
-    uint8_t green = uint8_t(bgra.g * 255.0 + 0.5);
-    uint8_t blue = uint8_t(bgra.b * 255.0 + 0.5);
+    uint alpha = uint(bgra.a * 255.0 + 0.5);
+    uint red = uint(bgra.r * 255.0 + 0.5);
+    uint green = uint(bgra.g * 255.0 + 0.5);
+    uint blue = uint(bgra.b * 255.0 + 0.5);
     
-    gOutput[DTid.xy] = (uint(alpha) << 24) | (uint(red) << 16) | (uint(green) << 8) | uint(blue);
+    gOutput[DTid.xy] = uint(alpha) | (uint(red) << 8) | (uint(green) << 16) | (uint(blue) << 24);
 }";
 
         /// <summary>
@@ -772,7 +765,7 @@ float lanczos(float x, float taps) {
     return abs(x) < taps ? sinc(x) * sinc(x / taps) : 0.0f;
 }
 
-[numthreads(8, 8, 1)]
+[numthreads(16, 16, 1)]
 void main(uint3 DTid : SV_DispatchThreadID)
 {
     if (DTid.x >= dstWidth || DTid.y >= dstHeight) return;
@@ -787,21 +780,21 @@ void main(uint3 DTid : SV_DispatchThreadID)
         half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
         half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
         half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-        float xx_px0 = (float(y_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
-        float uu_px0 = (float(u_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
-        float vv_px0 = (float(v_px0) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
+        float xx_px0 = (float(y_px0) * (255.0f / 256.0f));
+        float uu_px0 = (float(u_px0) * (255.0f / 256.0f));
+        float vv_px0 = (float(v_px0) * (255.0f / 256.0f));
         
         half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
         half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
         half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-        float xx_px1 = (float(y_px1) * (255.0f / 256.0f)) + (255.0f / 256.0f / 2.0f);
+        float xx_px1 = (float(y_px1) * (255.0f / 256.0f));
         
         uint u_final = uint(uu_px0 * 255.0f + 0.5f);
         uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
         uint v_final = uint(vv_px0 * 255.0f + 0.5f);
         uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
         
-        uint temp = (u_final << 24) | (y0_final << 16) | (v_final << 8) | y1_final;
+        uint temp = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
         gOutput[DTid.xy] = temp;
         return;
     }
@@ -831,21 +824,23 @@ void main(uint3 DTid : SV_DispatchThreadID)
     half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
     half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
     half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-    float xx_px0 = (float(y_px0) * (219.0f / 256.0f)) + (224.0f / 256.0f / 2.0f);
-    float uu_px0 = (float(u_px0) * (224.0f / 256.0f)) + (224.0f / 256.0f / 2.0f);
-    float vv_px0 = (float(v_px0) * (224.0f / 256.0f)) + (224.0f / 256.0f / 2.0f);
+    float xx_px0 = (float(y_px0) * (219.0f / 256.0f)) + (16.0f / 256.0f);
+    float uu_px0 = (float(u_px0) * (224.0f / 256.0f)) + (16.0f / 256.0f);
+    float vv_px0 = (float(v_px0) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     
     half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
     half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
     half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-    float xx_px1 = (float(y_px1) * (219.0f / 256.0f)) + (224.0f / 256.0f / 2.0f);
+    float xx_px1 = (float(y_px1) * (219.0f / 256.0f)) + (16.0f / 256.0f);
+    float uu_px1 = (float(u_px1) * (224.0f / 256.0f)) + (16.0f / 256.0f);
+    float vv_px1 = (float(v_px1) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     
-    uint u_final = uint(((uu_px0 + vv_px0) / 2.0f) * 1023.0f + 0.5f);
-    uint y0_final = uint(xx_px0 * 1023.0f + 0.5f);
-    uint v_final = uint(((uu_px1 + vv_px1) / 2.0f) * 1023.0f + 0.5f);
-    uint y1_final = uint(xx_px1 * 1023.0f + 0.5f);
+    uint u_final = uint(((uu_px0 + uu_px1) / 2.0f) * 255.0f + 0.5f);
+    uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
+    uint v_final = uint(((vv_px0 + vv_px1) / 2.0f) * 255.0f + 0.5f);
+    uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
     
-    uint pixel = (u_final << 22) | (y0_final << 12) | (v_final << 2) | (y1_final >> 8);
+    uint pixel = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
     gOutput[DTid.xy] = pixel;
 }";
 
@@ -1438,6 +1433,18 @@ void main(uint3 DTid : SV_DispatchThreadID)
                 m_gpuSamplerState = new SamplerState(m_device, new SamplerStateDescription
                 {
                     Filter = Filter.MinMagMipLinear,
+                    AddressU = TextureAddressMode.Clamp,
+                    AddressV = TextureAddressMode.Clamp,
+                    AddressW = TextureAddressMode.Clamp,
+                    MaximumAnisotropy = 1,
+                    ComparisonFunction = Comparison.Never,
+                    MinimumLod = 0,
+                    MaximumLod = float.MaxValue
+                });
+                // Point filtering for the nearest-neighbour shaders
+                m_gpuPointSamplerState = new SamplerState(m_device, new SamplerStateDescription
+                {
+                    Filter = Filter.MinMagMipPoint,
                     AddressU = TextureAddressMode.Clamp,
                     AddressV = TextureAddressMode.Clamp,
                     AddressW = TextureAddressMode.Clamp,
