@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -757,10 +758,10 @@ namespace ScreenLink
         /// Draw FPS counter overlay using an inline 12x18 bitmap font on a darkened background panel.
         /// No GDI/System.Drawing allocations per frame.
         /// </summary>
-        private unsafe void DrawFpsOverlay(IDeckLinkVideoFrame frame, double fps, long totalFrames, long slowFrames)
+        private unsafe void DrawFpsOverlay(IDeckLinkVideoFrame frame, double fps, long totalFrames, long slowFrames, bool isUYVY = false)
         {
-            // The overlay assumes the frame is 4 bytes per pixel with alpha in byte 0. Any
-            // exception is swallowed, so a failure here never stops frame output. It is logged
+            // The overlay assumes the frame is 4 bytes per pixel with alpha in byte 0, or 8-bit
+            // UYVY when isUYVY is set. Any exception is swallowed, so a failure here never stops frame output. It is logged
             // only the first time.
             if (frame == null) return;
 
@@ -843,6 +844,18 @@ namespace ScreenLink
                         for (int x = bgL; x < bgL + bgW && x < width; x++)
                         {
                             if (x < 0) continue;
+                            if (isUYVY)
+                            {
+                                // Luma toward black and, once per pair, chroma toward neutral
+                                int yuvIdx = y * rowBytes + x * 2;
+                                dest[yuvIdx + 1] = (byte)(16 + (dest[yuvIdx + 1] - 16) / 3);
+                                if ((x & 1) == 0)
+                                {
+                                    dest[yuvIdx] = (byte)(128 + (dest[yuvIdx] - 128) / 3);
+                                    dest[yuvIdx + 2] = (byte)(128 + (dest[yuvIdx + 2] - 128) / 3);
+                                }
+                                continue;
+                            }
                             int idx = y * rowBytes + x * 4;
                             // Multiply color channels by 0.33 (approximate black at 67% alpha)
                             dest[idx + 1] = (byte)(dest[idx + 1] / 3);
@@ -871,7 +884,15 @@ namespace ScreenLink
                                     {
                                         int fx = baseX + col;
                                         int fy = panelY + row;
-                                        if (fx >= 0 && fx < width && fy >= 0 && fy < height)
+                                        if (fx >= 0 && fx < width && fy >= 0 && fy < height && isUYVY)
+                                        {
+                                            // The same mid grey in video-range YUV
+                                            int pair = fy * rowBytes + (fx & ~1) * 2;
+                                            dest[pair] = 128;
+                                            dest[pair + 2] = 128;
+                                            dest[fy * rowBytes + fx * 2 + 1] = 126;
+                                        }
+                                        else if (fx >= 0 && fx < width && fy >= 0 && fy < height)
                                         {
                                             int offset = fy * rowBytes + fx * 4;
                                             // Text is drawn as opaque mid grey, with A=255 and
@@ -892,6 +913,67 @@ namespace ScreenLink
             {
                 if (!s_overlayErrorLogged) { s_overlayErrorLogged = true; Debug.LogError($"DrawFpsOverlay exception: {ex.Message}"); }
             }
+        }
+
+        private static bool s_overlaySuccessLogged;
+        private static bool s_overlayErrorLogged;
+        private static Dictionary<char, ushort[]> s_fpsGlyphs;
+
+        /// <summary>
+        /// The 2vuy twin of DrawFpsOverlay.
+        /// </summary>
+        private void DrawFpsOverlayOnYUV(IDeckLinkVideoFrame frame, double fps, long totalFrames, long slowFrames)
+        {
+            DrawFpsOverlay(frame, fps, totalFrames, slowFrames, isUYVY: true);
+        }
+
+        /// <summary>
+        /// The 12x18 glyphs of the characters the overlay text uses: each 5x7 pattern below is
+        /// drawn at double size from column 1 and row 2, and each row is 16 bits with bit 15 as
+        /// column 0.
+        /// </summary>
+        private static Dictionary<char, ushort[]> GetFpsGlyphs()
+        {
+            if (s_fpsGlyphs != null)
+                return s_fpsGlyphs;
+
+            var patterns = new Dictionary<char, string>
+            {
+                { '0', " ### #   ##  ### # ###  ##   # ### " }, { '1', "  #   ##    #    #    #    #   ### " },
+                { '2', " ### #   #    #   #   #   #   #####" }, { '3', "#####   #   #     #     ##   # ### " },
+                { '4', "   #   ##  # # #  # #####   #    # " }, { '5', "######    ####     #    ##   # ### " },
+                { '6', "  ##  #   #    #### #   ##   # ### " }, { '7', "#####    #   #   #   #    #    #   " },
+                { '8', " ### #   ##   # ### #   ##   # ### " }, { '9', " ### #   ##   # ####    #   #  ##  " },
+                { 'A', " ### #   ##   #######   ##   ##   #" }, { 'B', "#### #   ##   ##### #   ##   ##### " },
+                { 'C', " ### #   ##    #    #    #   # ### " }, { 'F', "######    #    #### #    #    #    " },
+                { 'G', " ### #   ##    # ####   ##   # ####" }, { 'N', "#   ###  ## # ##  ###   ##   ##   #" },
+                { 'P', "#### #   ##   ##### #    #    #    " }, { 'R', "#### #   ##   ##### # #  #  # #   #" },
+                { 'S', " #####    #     ###     #    ##### " }, { 'U', "#   ##   ##   ##   ##   ##   # ### " },
+                { 'V', "#   ##   ##   ##   ##   # # #   #  " }, { 'Y', "#   ##   # # #   #    #    #    #  " },
+                { 'f', "  ##  #  # #   ###   #    #    #   " }, { 'p', "          #### #   ##### #    #    " },
+                { 's', "           #####     ###     ##### " }, { 'm', "          ## # # # ## # ##   ##   #" },
+                { 'x', "          #   # # #   #   # # #   #" }, { '>', " #     #     #     #   #   #   #   " },
+                { '[', " ###  #    #    #    #    #    ### " }, { ']', " ###    #    #    #    #    #  ### " },
+                { ':', "      ##   ##        ##   ##       " }
+            };
+
+            var glyphs = new Dictionary<char, ushort[]>();
+            foreach (var pattern in patterns)
+            {
+                var rows = new ushort[18];
+                for (int i = 0; i < 35; i++)
+                {
+                    if (pattern.Value[i] != '#')
+                        continue;
+                    int row = 2 + (i / 5) * 2;
+                    ushort bits = (ushort)(0xC000 >> (1 + (i % 5) * 2));
+                    rows[row] |= bits;
+                    rows[row + 1] |= bits;
+                }
+                glyphs[pattern.Key] = rows;
+            }
+            s_fpsGlyphs = glyphs;
+            return glyphs;
         }
     }
 }

@@ -233,6 +233,106 @@ namespace ScreenLink
                 });
             }
         }
+        /// <summary>
+        /// Renders an ARGB or 2vuy output frame into m_previewBuffer (BGRA) at the size the
+        /// preview resolution asks for, then has the UI thread show it. Frames of other formats
+        /// are not previewed.
+        /// </summary>
+        private void UpdatePreviewBufferFromFrame(IDeckLinkVideoFrame frame)
+        {
+            if (frame == null)
+                return;
+
+            int frameWidth = frame.GetWidth();
+            int frameHeight = frame.GetHeight();
+            _BMDPixelFormat pixelFormat = frame.GetPixelFormat();
+            if (pixelFormat != _BMDPixelFormat.bmdFormat8BitARGB && pixelFormat != _BMDPixelFormat.bmdFormat8BitYUV)
+                return;
+
+            int width, height;
+            switch (m_previewResolution)
+            {
+                case PreviewResolution.WindowSize:
+                    width = m_previewWindowWidth;
+                    height = m_previewWindowHeight;
+                    break;
+                case PreviewResolution.Scaled1080p:
+                    height = Math.Min(1080, frameHeight);
+                    width = frameWidth * height / frameHeight;
+                    break;
+                case PreviewResolution.Scaled720p:
+                    height = Math.Min(720, frameHeight);
+                    width = frameWidth * height / frameHeight;
+                    break;
+                default:
+                    width = frameWidth;
+                    height = frameHeight;
+                    break;
+            }
+
+            lock (m_previewBufferLock)
+            {
+                if (m_previewBuffer == null || m_previewBufferWidth != width || m_previewBufferHeight != height)
+                {
+                    m_previewBuffer = new byte[width * height * 4];
+                    m_previewBufferWidth = width;
+                    m_previewBufferHeight = height;
+                    m_previewBufferStride = width * 4;
+                }
+
+                using (var access = new SignalGenerator.BufferAccess(frame))
+                {
+                    if (pixelFormat == _BMDPixelFormat.bmdFormat8BitARGB)
+                        ScaleAndConvertARGBtoBGRA(access.FrameBytePtr, frameWidth, frameHeight, frame.GetRowBytes(), m_previewBuffer, width, height);
+                    else
+                        ScaleAndConvertUYVYtoBGRA(access.FrameBytePtr, frameWidth, frameHeight, frame.GetRowBytes(), m_previewBuffer, width, height);
+                }
+
+                // One pending copy at a time: a frame that arrives before the UI thread has shown
+                // the last one only refreshes the buffer.
+                if (m_previewBufferReady)
+                    return;
+                m_previewBufferReady = true;
+            }
+            Dispatcher.BeginInvoke(new Action(ShowPreviewBuffer), DispatcherPriority.Render);
+        }
+
+        /// <summary>
+        /// Blanks the preview, so a new run does not start on the last frame of the one before.
+        /// </summary>
+        private void ClearPreviewBuffer()
+        {
+            lock (m_previewBufferLock)
+            {
+                if (m_previewBuffer == null)
+                    return;
+                Array.Clear(m_previewBuffer, 0, m_previewBuffer.Length);
+                m_previewBufferReady = true;
+            }
+            ShowPreviewBuffer();
+        }
+
+        /// <summary>
+        /// UI thread: copies a ready preview buffer into m_previewBitmap, the preview image's source.
+        /// </summary>
+        private void ShowPreviewBuffer()
+        {
+            lock (m_previewBufferLock)
+            {
+                if (!m_previewBufferReady)
+                    return;
+                if (m_previewBitmap == null || m_previewBitmapWidth != m_previewBufferWidth || m_previewBitmapHeight != m_previewBufferHeight)
+                {
+                    m_previewBitmap = new System.Windows.Media.Imaging.WriteableBitmap(m_previewBufferWidth, m_previewBufferHeight, 96, 96, PixelFormats.Bgra32, null);
+                    m_previewBitmapWidth = m_previewBufferWidth;
+                    m_previewBitmapHeight = m_previewBufferHeight;
+                    previewImage.Source = m_previewBitmap;
+                }
+                m_previewBitmap.WritePixels(new Int32Rect(0, 0, m_previewBufferWidth, m_previewBufferHeight), m_previewBuffer, m_previewBufferStride, 0);
+                m_previewBufferReady = false;
+            }
+        }
+
         /// <summary>Enable dark mode title bar using DWM API</summary>
         private void EnableDarkTitleBar()
         {

@@ -19,7 +19,6 @@ using SharpDX.Direct3D11;
 
 using DeckLinkAPI;
 
-using Blackmagic.PixelFormatConversion;
 
 namespace ScreenLink {
     /// <summary>
@@ -806,5 +805,30 @@ namespace ScreenLink {
         }
 
         #endregion
+
+        private void ButtonStartStop_Click(object sender, RoutedEventArgs e) {
+            TogglePlayback();
+        }
+
+        /// <summary>
+        /// Shows in the preview's context menu only the settings the selected signal uses: the
+        /// capture settings for capture signals, the layout and scaling of the multi-monitor
+        /// composites, and the transition and pan settings of Active Screen and Panoramic.
+        /// </summary>
+        private void UpdatePreviewContextMenuVisibility() {
+            int signal = comboBoxSignal.SelectedValue is int value ? value : -1;
+            bool multiMonitor = signal >= kOutputSignalMultiMonitor12 && signal <= kOutputSignalMultiMonitor1234;
+            bool capture = signal >= kOutputSignalScreenCaptureBase || multiMonitor || signal == kOutputSignalMouseTrack || signal == kOutputSignalPanoramicScreen;
+
+            void Show(object item, bool visible) => ((MenuItem)item).Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+            Show(menuItemCaptureCursor, capture);
+            Show(menuItemCaptureModeGPU.Parent, capture);
+            Show(menuItemDeckLinkQualityBilinear.Parent, capture);
+            Show(menuItemLayoutRow.Parent, multiMonitor);
+            Show(menuItemMMScalingBilinear.Parent, multiMonitor);
+            Show(menuItemTransition500.Parent, signal == kOutputSignalMouseTrack);
+            Show(menuItemPanoramicTransition500.Parent, signal == kOutputSignalPanoramicScreen);
+            Show(menuItemPanoramicThreshold0.Parent, signal == kOutputSignalPanoramicScreen);
+        }
     }
 }

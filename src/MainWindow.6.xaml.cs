@@ -176,9 +176,9 @@ namespace ScreenLink
 			menuItemLayoutRow.IsChecked = !m_multiMonitorStacked;
 			menuItemLayoutStacked.IsChecked = m_multiMonitorStacked;
 			menuItemPreviewResWindow.IsChecked = (m_previewResolution == PreviewResolution.WindowSize);
-			menuItemPreviewResFull.IsChecked = (m_previewResolution == PreviewResolution.Full);
-			menuItemPreviewRes1080.IsChecked = (m_previewResolution == PreviewResolution.HD1080);
-			menuItemPreviewRes720.IsChecked = (m_previewResolution == PreviewResolution.HD720);
+			menuItemPreviewResFull.IsChecked = (m_previewResolution == PreviewResolution.FullResolution);
+			menuItemPreviewRes1080.IsChecked = (m_previewResolution == PreviewResolution.Scaled1080p);
+			menuItemPreviewRes720.IsChecked = (m_previewResolution == PreviewResolution.Scaled720p);
 			menuItemDeckLinkQualityNearest.IsChecked = (m_outputScalingMode == ScreenCaptureDXGI.ScalingMode.NearestNeighbor);
 			menuItemDeckLinkQualityBilinear.IsChecked = (m_outputScalingMode == ScreenCaptureDXGI.ScalingMode.Bilinear);
 			menuItemDeckLinkQualityBicubic.IsChecked = (m_outputScalingMode == ScreenCaptureDXGI.ScalingMode.Bicubic);

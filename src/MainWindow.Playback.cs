@@ -8,35 +8,6 @@ namespace ScreenLink
     public partial class MainWindow
     {
         /// <summary>
-        /// Any signal value at or above this base selects capture mode.
-        /// </summary>
-        private const int kOutputSignalScreenCaptureBase = 100; // capture mode uses its own worker
-        private const int kOutputSignalMultiMonitor12 = 70;
-        private const int kOutputSignalMultiMonitor123 = 71;
-        private const int kOutputSignalMultiMonitor23 = 72;
-        private const int kOutputSignalMultiMonitor1234 = 73;
-        private const int kOutputSignalMouseTrack = 80;        // mouse tracking mode
-        private const int kOutputSignalPanoramicScreen = 82;  // Panoramic screen
-
-        // Shared frame duration (computed once from selected format)
-        private long m_frameDuration;
-        private long m_frameTimescale;
-
-        // Pre-rendered static signal frames (created once, reused)
-        private DeckLinkAPI.IDeckLinkMutableVideoFrame m_videoFrameBlack;
-        private DeckLinkAPI.IDeckLinkMutableVideoFrame m_videoFrameBars;
-        private DeckLinkAPI.IDeckLinkMutableVideoFrame m_videoFrameSMPTEBars;
-        private DeckLinkAPI.IDeckLinkMutableVideoFrame m_videoFrameWhite;
-        private DeckLinkAPI.IDeckLinkMutableVideoFrame m_videoFrameCircle;
-        private DeckLinkAPI.IDeckLinkMutableVideoFrame m_videoFrameLoadedImage;
-        private int m_selectedSignal = 0;
-
-        // Border overlays and resolution matrix frames
-        private DeckLinkAPI.IDeckLinkMutableVideoFrame m_videoFrameBorderOverlay;
-        private DeckLinkAPI.IDeckLinkMutableVideoFrame m_videoFrameBorderCrossOverlay;
-        private DeckLinkAPI.IDeckLinkMutableVideoFrame m_videoFrameResolutionMatrix;
-
-        /// <summary>
         /// Playback loop — capture signals wait for cancellation while their own workers run;
         /// static signals schedule the selected frame once per frame period and refresh the preview.
         /// </summary>
@@ -110,6 +81,84 @@ namespace ScreenLink
                 // Unknown signal values show the standard bars, the same as 0.
                 default: return m_videoFrameBars;
             }
+        }
+
+        /// <summary>
+        /// Schedules a frame on the selected card in the next slot of the output timeline:
+        /// frame n shows at n × m_frameDuration. The callers pace the output; the schedule
+        /// semaphore only counts frames in flight and never holds a frame back.
+        /// </summary>
+        private void ScheduleFrameDirectly(DeckLinkAPI.IDeckLinkVideoFrame frame)
+        {
+            DeckLinkOutputDevice device = m_selectedDevice;
+            if (device == null || frame == null)
+                return;
+
+            m_scheduleFrameSemaphore?.Wait(0);
+            ScheduleFrameOnDevice(device, frame);
+        }
+
+        private void ScheduleFrameOnDevice(DeckLinkOutputDevice device, DeckLinkAPI.IDeckLinkVideoFrame frame)
+        {
+            long frameNumber = Interlocked.Increment(ref m_totalFramesScheduled) - 1;
+            device.DeckLinkOutput.ScheduleVideoFrame(frame, frameNumber * m_frameDuration, m_frameDuration, m_frameTimescale);
+        }
+
+        /// <summary>
+        /// Leaves the card that output is moving away from on black rather than its last frame.
+        /// </summary>
+        private void SendBlackToDevice(DeckLinkOutputDevice device)
+        {
+            var blackFrame = m_videoFrameBlack;
+            new MTAAction(() => ScheduleFrameOnDevice(device, blackFrame));
+        }
+
+        /// <summary>
+        /// Counts each completed frame by its result for the diagnostics report, and frees its
+        /// slot in the schedule semaphore.
+        /// </summary>
+        private void ScheduledFrameCompleted(object sender, DeckLinkScheduledFrameCompletedEventArgs e)
+        {
+            switch (e.completionResult)
+            {
+                case DeckLinkAPI._BMDOutputFrameCompletionResult.bmdOutputFrameCompleted:
+                    Interlocked.Increment(ref m_debugCompletedCount);
+                    break;
+                case DeckLinkAPI._BMDOutputFrameCompletionResult.bmdOutputFrameDisplayedLate:
+                    Interlocked.Increment(ref m_debugLateCount);
+                    break;
+                case DeckLinkAPI._BMDOutputFrameCompletionResult.bmdOutputFrameDropped:
+                    Interlocked.Increment(ref m_debugDroppedCount);
+                    break;
+                case DeckLinkAPI._BMDOutputFrameCompletionResult.bmdOutputFrameFlushed:
+                    Interlocked.Increment(ref m_debugFlushedCount);
+                    break;
+            }
+
+            try
+            {
+                m_scheduleFrameSemaphore?.Release();
+            }
+            catch (SemaphoreFullException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Schedules the silent audio buffer when the card asks for samples, continuing the audio
+        /// timeline at m_audioStreamTime (48 kHz samples).
+        /// </summary>
+        private void WriteNextAudioSamples(object sender, DeckLinkRenderAudioSamplesEventArgs e)
+        {
+            var device = (DeckLinkOutputDevice)sender;
+            uint bytesPerSampleFrame = m_audioChannelCount * ((uint)m_audioSampleDepth / 8);
+            device.DeckLinkOutput.ScheduleAudioSamples(m_audioBuffer + (int)(m_audioBufferOffset * bytesPerSampleFrame),
+                m_audioBufferSampleLength - m_audioBufferOffset, m_audioStreamTime, (long)m_audioSampleRate, out uint samplesWritten);
+            m_audioStreamTime += samplesWritten;
+            m_audioBufferOffset = (m_audioBufferOffset + samplesWritten) % m_audioBufferSampleLength;
         }
     }
 }

@@ -10,7 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using static ScreenLink.DeckLinkAPI;
+using DeckLinkAPI;
 
 namespace ScreenLink
 {
@@ -70,6 +70,53 @@ namespace ScreenLink
 
             [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
             private static extern bool DeleteObjectForPanoramic(IntPtr hObject);
+
+            /// <summary>
+            /// Win32 layouts, fields in declaration order; cbSize and biSize must hold the size.
+            /// </summary>
+            private struct POINT
+            {
+                public int X;
+                public int Y;
+            }
+
+            private struct CURSORINFO
+            {
+                public int cbSize;
+                public int flags;
+                public IntPtr hCursor;
+                public POINT ptScreenPos;
+            }
+
+            private struct ICONINFO_PANORAMIC
+            {
+                public int fIcon;
+                public int xHotspot;
+                public int yHotspot;
+                public IntPtr hbmMask;
+                public IntPtr hbmColor;
+            }
+
+            private struct BITMAPINFOHEADER_PANORAMIC
+            {
+                public uint biSize;
+                public int biWidth;
+                public int biHeight;
+                public ushort biPlanes;
+                public ushort biBitCount;
+                public uint biCompression;
+                public uint biSizeImage;
+                public int biXPelsPerMeter;
+                public int biYPelsPerMeter;
+                public uint biClrUsed;
+                public uint biClrImportant;
+            }
+
+            private struct BITMAPINFO_PANORAMIC
+            {
+                public BITMAPINFOHEADER_PANORAMIC bmiHeader;
+                public uint bmiColors;
+            }
         #endregion
 
         #region Other Fields and Constructor
