@@ -874,6 +874,104 @@ namespace ScreenLink
 			}
 		}
 
+		#region Menu and list handlers
+
+		/// <summary>
+		/// Checks the chosen item of a menu group and clears the others.
+		/// </summary>
+		private static void CheckOnly(MenuItem chosen)
+		{
+			foreach (MenuItem item in ((ItemsControl)chosen.Parent).Items)
+				item.IsChecked = item == chosen;
+		}
+
+		// Settings that StartRunning reads restart running output; the ones the running workers
+		// read each frame apply at once. SaveSettings stores them all at close.
+
+		private void MenuItemCaptureCursor_Click(object sender, RoutedEventArgs e)
+		{
+			m_captureCursor = menuItemCaptureCursor.IsChecked;
+			RestartPlaybackIfRunning();
+		}
+
+		private void MenuItemResolveAware_Click(object sender, RoutedEventArgs e)
+		{
+			m_resolveAware = menuItemResolveAware.IsChecked;
+		}
+
+		private void MenuItemCaptureMode_Click(object sender, RoutedEventArgs e)
+		{
+			CheckOnly((MenuItem)sender);
+			m_preferGpuCapture = menuItemCaptureModeGPU.IsChecked;
+			RestartPlaybackIfRunning();
+		}
+
+		private void MenuItemLayout_Click(object sender, RoutedEventArgs e)
+		{
+			CheckOnly((MenuItem)sender);
+			m_multiMonitorStacked = menuItemLayoutStacked.IsChecked;
+			RestartPlaybackIfRunning();
+		}
+
+		private void MenuItemPreviewResolution_Click(object sender, RoutedEventArgs e)
+		{
+			CheckOnly((MenuItem)sender);
+			m_previewResolution = Enum.Parse<PreviewResolution>((string)((MenuItem)sender).Tag);
+		}
+
+		private void MenuItemDeckLinkQuality_Click(object sender, RoutedEventArgs e)
+		{
+			CheckOnly((MenuItem)sender);
+			m_outputScalingMode = Enum.Parse<ScreenCaptureDXGI.ScalingMode>((string)((MenuItem)sender).Tag);
+			RestartPlaybackIfRunning();
+		}
+
+		private void MenuItemMultiMonitorScaling_Click(object sender, RoutedEventArgs e)
+		{
+			CheckOnly((MenuItem)sender);
+			m_multiMonitorScalingMode = Enum.Parse<ScreenCaptureDXGI.ScalingMode>((string)((MenuItem)sender).Tag);
+			RestartPlaybackIfRunning();
+		}
+
+		private void MenuItemTransition_Click(object sender, RoutedEventArgs e)
+		{
+			CheckOnly((MenuItem)sender);
+			m_animationDurationMs = int.Parse((string)((MenuItem)sender).Tag);
+		}
+
+		private void MenuItemPanoramicTransition_Click(object sender, RoutedEventArgs e)
+		{
+			CheckOnly((MenuItem)sender);
+			m_panoramicTransitionMs = int.Parse((string)((MenuItem)sender).Tag);
+		}
+
+		private void MenuItemPanoramicThreshold_Click(object sender, RoutedEventArgs e)
+		{
+			CheckOnly((MenuItem)sender);
+			m_panoramicPanThreshold = int.Parse((string)((MenuItem)sender).Tag);
+		}
+
+		/// <summary>
+		/// A new signal restarts running output with it. A list being rebuilt passes through no
+		/// selection, which is skipped.
+		/// </summary>
+		private void ComboBoxSignal_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			if (comboBoxSignal.SelectedIndex < 0)
+				return;
+			UpdatePreviewContextMenuVisibility();
+			RestartPlaybackIfRunning();
+		}
+
+		private void ComboBoxPixelFormat_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			if (comboBoxPixelFormat.SelectedIndex < 0)
+				return;
+			RestartPlaybackIfRunning();
+		}
+
+		#endregion
+
 		private async void ComboBoxDevice_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
 			DeckLinkOutputDevice oldDevice = m_selectedDevice;
