@@ -85,8 +85,7 @@ namespace ScreenLink
 
         /// <summary>
         /// Schedules a frame on the selected card in the next slot of the output timeline:
-        /// frame n shows at n × m_frameDuration. The callers pace the output; the schedule
-        /// semaphore only counts frames in flight and never holds a frame back.
+        /// frame n shows at n × m_frameDuration. The callers pace the output.
         /// </summary>
         private void ScheduleFrameDirectly(DeckLinkAPI.IDeckLinkVideoFrame frame)
         {
@@ -94,7 +93,6 @@ namespace ScreenLink
             if (device == null || frame == null)
                 return;
 
-            m_scheduleFrameSemaphore?.Wait(0);
             ScheduleFrameOnDevice(device, frame);
         }
 
@@ -114,8 +112,7 @@ namespace ScreenLink
         }
 
         /// <summary>
-        /// Counts each completed frame by its result for the diagnostics report, and frees its
-        /// slot in the schedule semaphore.
+        /// Counts each completed frame by its result for the diagnostics report.
         /// </summary>
         private void ScheduledFrameCompleted(object sender, DeckLinkScheduledFrameCompletedEventArgs e)
         {
@@ -133,17 +130,6 @@ namespace ScreenLink
                 case DeckLinkAPI._BMDOutputFrameCompletionResult.bmdOutputFrameFlushed:
                     Interlocked.Increment(ref m_debugFlushedCount);
                     break;
-            }
-
-            try
-            {
-                m_scheduleFrameSemaphore?.Release();
-            }
-            catch (SemaphoreFullException)
-            {
-            }
-            catch (ObjectDisposedException)
-            {
             }
         }
 

@@ -34,8 +34,6 @@ namespace ScreenLink
             displayMode.GetName(out var name);
             DisplayString = name;
         }
-
-        public override string ToString() => DisplayString;
     }
 
     /// <summary>
