@@ -631,6 +631,7 @@ namespace ScreenLink {
 
                     // Hide overlay now that playback has started
                     stoppedOverlay.Visibility = Visibility.Collapsed;
+                    StopWaveAnimation();
 
                     uint videoWaterLevel = new MTAFunc<uint>(() => m_selectedDevice.VideoWaterLevel).Value;
                     int semaphoreInitialCount = (int)videoWaterLevel;

@@ -300,10 +300,9 @@ namespace ScreenLink
 
 		void ResolveCheckTimer_Tick(object sender, EventArgs e)
 		{
-			if (!m_resolveAware)
-				return;
-
-			bool resolveRunning = IsResolveRunning();
+			// With Resolve Aware off, Resolve counts as not running, so a wait for it ends as if
+			// it had exited.
+			bool resolveRunning = m_resolveAware && IsResolveRunning();
 
 			// If DeckLink hasn't started yet (deferred due to startup Resolve check), handle Resolve exit
 			if (!m_deckLinkThreadStarted)
@@ -773,17 +772,7 @@ namespace ScreenLink
 						{
 							m_showFpsOverlay = (int)savedFpsOverlay != 0;
 							if (m_showFpsOverlay)
-							{
-								m_fpsStopwatch = System.Diagnostics.Stopwatch.StartNew();
-								m_fpsFrameCount = 0;
-								m_currentFps = 0.0;
-								m_fpsOverlayTotalFrames = 0;
-								m_debugSlowFrameCount = 0;
-								m_debugScheduledDelta = 0;
-								m_debugExpectedFrames = 0;
-								ButtonSpareRight.Content = "OVERLAY ENABLED";
-								ButtonSpareRight.Style = (Style)FindResource(kButtonOverlayStyleKey);
-							}
+								EnableFpsOverlay();
 							Debug.LogEvent($"Restored FPS overlay: {m_showFpsOverlay}");
 						}
 
@@ -872,6 +861,40 @@ namespace ScreenLink
 			{
 				Debug.LogError("Failed to restore settings: " + ex.Message);
 			}
+		}
+
+		/// <summary>
+		/// Turns the FPS overlay on: resets its counters, starts its stopwatch and shows the
+		/// button beside Start/Stop as enabled.
+		/// </summary>
+		void EnableFpsOverlay()
+		{
+			m_fpsStopwatch = System.Diagnostics.Stopwatch.StartNew();
+			m_fpsFrameCount = 0;
+			m_currentFps = 0.0;
+			m_fpsOverlayTotalFrames = 0;
+			m_debugSlowFrameCount = 0;
+			m_debugScheduledDelta = 0;
+			m_debugExpectedFrames = 0;
+			m_showFpsOverlay = true;
+			ButtonSpareRight.Content = "OVERLAY ENABLED";
+			ButtonSpareRight.Style = (Style)FindResource(kButtonOverlayStyleKey);
+		}
+
+		/// <summary>
+		/// The button beside Start/Stop switches the FPS overlay. The workers read
+		/// m_showFpsOverlay each frame, and SaveSettings keeps it.
+		/// </summary>
+		private void ButtonSpareRight_Click(object sender, RoutedEventArgs e)
+		{
+			if (!m_showFpsOverlay)
+			{
+				EnableFpsOverlay();
+				return;
+			}
+			m_showFpsOverlay = false;
+			ButtonSpareRight.Content = "OVERLAY DISABLED";
+			ButtonSpareRight.Style = (Style)FindResource(kButtonNeutralStyleKey);
 		}
 
 		#region Menu and list handlers
