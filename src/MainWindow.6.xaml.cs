@@ -141,12 +141,12 @@ namespace ScreenLink
 							// Assignment rather than OR starts word1 fresh. Pixel 2 then ORs into
 							// it, so pixel 1 must always be written before pixel 2.
 							case 1: rowData[dw + 1] = yVal & 0x3FF; break;
-							// This word also assigns word2 fresh, which pixel 3 then ORs into.
+							// This word also assigns word2 fresh, which pixels 3 and 4 then OR into.
 							// Reordering these cases would leave stale bits from the previous
 							// row's group.
 							case 2: rowData[dw + 1] |= ((cbVal & 0x3FF) << 10) | ((yVal & 0x3FF) << 20); rowData[dw + 2] = crVal & 0x3FF; break;
-							case 3: rowData[dw + 2] |= ((yVal & 0x3FF) << 10) | ((cbVal & 0x3FF) << 20); break;
-							case 4: rowData[dw + 3] = (yVal & 0x3FF) | ((crVal & 0x3FF) << 10); break;
+							case 3: rowData[dw + 2] |= (yVal & 0x3FF) << 10; break;
+							case 4: rowData[dw + 2] |= (cbVal & 0x3FF) << 20; rowData[dw + 3] = (yVal & 0x3FF) | ((crVal & 0x3FF) << 10); break;
 							case 5: rowData[dw + 3] |= (yVal & 0x3FF) << 20; break;
 						}
 					}

@@ -726,8 +726,8 @@ namespace ScreenLink
                             // Offset = difference between them (positive means this monitor is below primary)
                             float verticalOffset = nativeTopInNormalized - normalizedTop;
 
-                            // posFromRegionTop = outY - verticalOffset gives position within this monitor's content
-                            posFromRegionTop = outY - (int)verticalOffset;
+                            // posFromRegionTop = normalized row - verticalOffset gives position within this monitor's content
+                            posFromRegionTop = outY * invOutputScale - (int)verticalOffset;
                             regionX = 0;
                             regionWidth = srcWidth;
                         }
@@ -736,7 +736,7 @@ namespace ScreenLink
                             // Single-monitor regime: capture buffer contains only the intersection region
                             // The region is horizontally centered within the monitor's normalized bounds
                             // Vertical position is relative to region top (float to preserve sub-pixel precision)
-                            posFromRegionTop = (float)outY * (float)nm.Scale - mon.Top;
+                            posFromRegionTop = outY * invOutputScale * (float)nm.Scale - mon.Top;
                             posInMonNormalizedX = normalizedX - nm.NormalizedLeft;
                         }
                         else
@@ -746,12 +746,10 @@ namespace ScreenLink
                             float normalizedTop = 0;
                             float nativeTopInNormalized = mon.Top * nm.Scale;
                             float verticalOffset = nativeTopInNormalized - normalizedTop;
-                            posFromRegionTop = outY - (int)verticalOffset;
+                            posFromRegionTop = outY * invOutputScale - (int)verticalOffset;
                         }
 
                         srcX = (int)(posInMonNormalizedX * nm.InvScale);
-                        // Output rows are treated as normalized rows here. Only invOutputScale
-                        // maps them to strip units, and it is not applied in this step.
                         int srcY = (int)(posFromRegionTop * nm.InvScale);
 
                         // Clamp to buffer bounds (use region dimensions, not full monitor dimensions)
@@ -845,13 +843,13 @@ namespace ScreenLink
                                             float otherNormalizedTop = 0;
                                             float otherNativeTopInNormalized = otherMon.Top * otherNm.Scale;
                                             float otherVerticalOffset = otherNativeTopInNormalized - otherNormalizedTop;
-                                            otherPosFromRegionTop = outY - (int)otherVerticalOffset;
+                                            otherPosFromRegionTop = outY * invOutputScale - (int)otherVerticalOffset;
                                             otherRegionX = 0;
                                             otherRegionWidth = otherSrcWidth;
                                         }
                                         else if (otherRegionWidth < otherSrcWidth)
                                         {
-                                            otherPosFromRegionTop = (float)outY * (float)otherNm.Scale - otherMon.Top;
+                                            otherPosFromRegionTop = outY * invOutputScale * (float)otherNm.Scale - otherMon.Top;
                                             otherPosInMonNormalizedX = otherNormX - otherNm.NormalizedLeft;
                                             otherSrcX = (int)(otherPosInMonNormalizedX * otherNm.InvScale);
                                         }
@@ -860,7 +858,7 @@ namespace ScreenLink
                                             float otherNormalizedTop = 0;
                                             float otherNativeTopInNormalized = otherMon.Top * otherNm.Scale;
                                             float otherVerticalOffset = otherNativeTopInNormalized - otherNormalizedTop;
-                                            otherPosFromRegionTop = outY - (int)otherVerticalOffset;
+                                            otherPosFromRegionTop = outY * invOutputScale - (int)otherVerticalOffset;
                                         }
 
                                         int otherSrcY = (int)(otherPosFromRegionTop * otherNm.InvScale);
@@ -918,11 +916,11 @@ namespace ScreenLink
                         }
                         else
                         {
-                            // BGRA output (already computed above)
-                            destRow[pixelDestBase] = (byte)finalB;
-                            destRow[pixelDestBase + 1] = (byte)finalG;
-                            destRow[pixelDestBase + 2] = (byte)finalR;
-                            destRow[pixelDestBase + 3] = 255; // Alpha
+                            // ARGB output, bytes A, R, G, B
+                            destRow[pixelDestBase] = 255; // Alpha
+                            destRow[pixelDestBase + 1] = (byte)finalR;
+                            destRow[pixelDestBase + 2] = (byte)finalG;
+                            destRow[pixelDestBase + 3] = (byte)finalB;
                         }
                     }
                 });

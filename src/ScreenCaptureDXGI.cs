@@ -324,9 +324,8 @@ void main(uint3 DTid : SV_DispatchThreadID)
     }
     
     // SCALED VERSION
-    uint middleBlackLines = (srcHeight > dstHeight) ? (srcHeight - dstHeight) / 2 : 0;
     uint xScaled = uint(DTid.x * xRatio);
-    uint yScaled = uint(DTid.y * yRatio) + middleBlackLines;
+    uint yScaled = uint(DTid.y * yRatio);
     
     if (xScaled >= srcWidth || yScaled >= srcHeight) return;
     
@@ -343,10 +342,8 @@ void main(uint3 DTid : SV_DispatchThreadID)
 
         /// <summary>
         /// One thread per output pair: each uint carries two horizontal pixels, so this shader runs
-        /// over the half-width YUV texture. When the source is taller than the output, rows are
-        /// offset by (srcHeight - dstHeight) / 2, so 1200 source rows to 1080 give an offset of 60.
-        /// In the scaled branch, pixel indices past the right edge are clamped to the last column,
-        /// and a row outside the source returns without writing.
+        /// over the half-width YUV texture. In the scaled branch, pixel indices past the right edge
+        /// are clamped to the last column, and a row outside the source returns without writing.
         /// </summary>
         private const string kComputeShaderBGRAtoUYVY = @"
 Texture2D<float4> gCaptured : register(t0);
@@ -399,10 +396,9 @@ void main(uint3 DTid : SV_DispatchThreadID)
     }
     
     // SCALED VERSION
-    uint middleBlackLines = (srcHeight > dstHeight) ? (srcHeight - dstHeight) / 2 : 0;
     uint xScaled0 = uint((DTid.x * 2) * xRatio);
     uint xScaled1 = uint((DTid.x * 2 + 1) * xRatio);
-    uint yScaled = uint(DTid.y * yRatio) + middleBlackLines;
+    uint yScaled = uint(DTid.y * yRatio);
     
     if (yScaled >= srcHeight) return;
     
@@ -589,8 +585,9 @@ void main(uint3 DTid : SV_DispatchThreadID)
 }";
 
         /// <summary>
-        /// Runs the same 4x4 filter twice per thread, once for each pixel of the pair. It then
-        /// packs 8-bit U, Y0, V, Y1 with chroma taken from the first pixel.
+        /// Runs the same 4x4 filter twice per thread, once for each pixel of the pair, saturating
+        /// each result as the ARGB twin does. It then packs 8-bit U, Y0, V, Y1 with chroma taken
+        /// from the first pixel.
         /// </summary>
         private const string kComputeShaderBGRAtoUYVYBicubic = @"
 Texture2D<float4> gCaptured : register(t0);
@@ -629,7 +626,7 @@ void main(uint3 DTid : SV_DispatchThreadID)
 
     float4 k0 = cubic(offset0.x); float4 k1 = cubic(offset0.y);
     float4 res0 = (c00 * k0.x + c10 * k0.y + c20 * k0.z + c30 * k0.w) * k1.x + (c01 * k0.x + c11 * k0.y + c21 * k0.z + c31 * k0.w) * k1.y + (c02 * k0.x + c12 * k0.y + c22 * k0.z + c32 * k0.w) * k1.z;
-    float4 px0_bgra = (c03 * k0.x + c13 * k0.y + c23 * k0.z + c33 * k0.w) * k1.w + res0;
+    float4 px0_bgra = saturate((c03 * k0.x + c13 * k0.y + c23 * k0.z + c33 * k0.w) * k1.w + res0);
 
     // Repeat for px1
     float2 coord1 = uv1 * texSize - 0.5f;
@@ -644,7 +641,7 @@ void main(uint3 DTid : SV_DispatchThreadID)
 
     float4 k2 = cubic(offset1.x); float4 k3 = cubic(offset1.y);
     float4 res1 = (c00 * k2.x + c10 * k2.y + c20 * k2.z + c30 * k2.w) * k3.x + (c01 * k2.x + c11 * k2.y + c21 * k2.z + c31 * k2.w) * k3.y + (c02 * k2.x + c12 * k2.y + c22 * k2.z + c32 * k2.w) * k3.z;
-    float4 px1_bgra = (c03 * k2.x + c13 * k2.y + c23 * k2.z + c33 * k2.w) * k3.w + res1;
+    float4 px1_bgra = saturate((c03 * k2.x + c13 * k2.y + c23 * k2.z + c33 * k2.w) * k3.w + res1);
     
     half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
     half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
@@ -818,8 +815,8 @@ void main(uint3 DTid : SV_DispatchThreadID)
         }
     }
     
-    float4 px0_bgra = awgt0 / wtsum;
-    float4 px1_bgra = awgt1 / wtsum;
+    float4 px0_bgra = saturate(awgt0 / wtsum);
+    float4 px1_bgra = saturate(awgt1 / wtsum);
     
     half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
     half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
