@@ -120,9 +120,9 @@ namespace ScreenLink
                         bool gpuAvailable1 = captureDXGI.UseGpuAcceleration;
                         bool gpuAvailable2 = captureDXGI2.UseGpuAcceleration;
 
-                        // Only monitors 1 and 2 decide the path. The GPU flags of monitors 3 and 4
-                        // are not checked here.
-                        if (gpuAvailable1 && gpuAvailable2)
+                        // Monitors 3 and 4 count through allMonitorsHaveGpu (one device, GPU
+                        // capture on), which is checked once when the thread starts.
+                        if (allMonitorsHaveGpu && gpuAvailable1 && gpuAvailable2)
                         {
                             // GPU path: frames captured as GPU textures
                             bool cap1 = captureDXGI.CaptureToGpuTexture();

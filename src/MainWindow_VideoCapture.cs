@@ -712,8 +712,8 @@ namespace ScreenLink
                         int regionWidth = nm.RegionWidth;
 
                         // The three branches produce the vertical source position for full-buffer
-                        // monitors and for the one-monitor region buffer. They differ in whether
-                        // the monitor's Top is subtracted before or after scaling.
+                        // monitors and for the one-monitor region buffer. The region buffer holds
+                        // the monitor's full height, so all three take the same row.
                         if (!nm.NeedsCapture)
                         {
                             // Monitor NOT in capture region: center on primary monitor height
@@ -736,7 +736,7 @@ namespace ScreenLink
                             // Single-monitor regime: capture buffer contains only the intersection region
                             // The region is horizontally centered within the monitor's normalized bounds
                             // Vertical position is relative to region top (float to preserve sub-pixel precision)
-                            posFromRegionTop = outY * invOutputScale * (float)nm.Scale - mon.Top;
+                            posFromRegionTop = outY * invOutputScale - (int)(mon.Top * nm.Scale);
                             posInMonNormalizedX = normalizedX - nm.NormalizedLeft;
                         }
                         else
@@ -794,7 +794,7 @@ namespace ScreenLink
                         {
                             // Sample with scaling mode - need float source coordinates
                             // Calculate full float position for accurate sub-pixel sampling
-                            float floatSrcX = regionX + bufferX + (posInMonNormalizedX * nm.InvScale - (int)(posInMonNormalizedX * nm.InvScale));
+                            float floatSrcX = bufferX + (posInMonNormalizedX * nm.InvScale - (int)(posInMonNormalizedX * nm.InvScale));
                             float floatSrcY = posFromRegionTop * nm.InvScale;
 
                             SamplePixel(pixelSrc, regionWidth, srcHeight, floatSrcX, floatSrcY,
@@ -849,7 +849,7 @@ namespace ScreenLink
                                         }
                                         else if (otherRegionWidth < otherSrcWidth)
                                         {
-                                            otherPosFromRegionTop = outY * invOutputScale * (float)otherNm.Scale - otherMon.Top;
+                                            otherPosFromRegionTop = outY * invOutputScale - (int)(otherMon.Top * otherNm.Scale);
                                             otherPosInMonNormalizedX = otherNormX - otherNm.NormalizedLeft;
                                             otherSrcX = (int)(otherPosInMonNormalizedX * otherNm.InvScale);
                                         }

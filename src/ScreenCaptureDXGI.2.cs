@@ -305,6 +305,8 @@ namespace ScreenLink
                     out var frameInfo,
                     out screenResource);
 
+                if (result.Code == SharpDX.DXGI.ResultCode.AccessLost.Result.Code)
+                    ReinitializeDuplication();
                 if (result.Failure || screenResource == null)
                     return false;
 
@@ -483,6 +485,8 @@ namespace ScreenLink
                     out var frameInfo,
                     out screenResource);
 
+                if (result.Code == SharpDX.DXGI.ResultCode.AccessLost.Result.Code)
+                    ReinitializeDuplication();
                 if (result.Failure || screenResource == null)
                     return false;
 
@@ -610,6 +614,8 @@ namespace ScreenLink
                     out var frameInfo,
                     out screenResource);
 
+                if (result.Code == SharpDX.DXGI.ResultCode.AccessLost.Result.Code)
+                    ReinitializeDuplication();
                 if (result.Failure || screenResource == null)
                     return false;
 

@@ -47,6 +47,8 @@ namespace ScreenLink
                 // With a 0 ms timeout this returns a failed result whenever the desktop has not
                 // changed since the last acquire. Returning here still runs the outer finally, so
                 // ReleaseFrame is also called when no frame is held.
+                if (result.Code == SharpDX.DXGI.ResultCode.AccessLost.Result.Code)
+                    ReinitializeDuplication();
                 if (result.Failure || screenResource == null)
                 {
                     // No new frame available - frame not captured
@@ -226,6 +228,8 @@ namespace ScreenLink
             {
                 // Acquire frame from Desktop Duplication (0ms timeout for non-blocking)
                 var result = m_outputDuplication.TryAcquireNextFrame(0, out var frameInfo, out screenResource);
+                if (result.Code == SharpDX.DXGI.ResultCode.AccessLost.Result.Code)
+                    ReinitializeDuplication();
                 if (result.Failure || screenResource == null)
                 {
                     // No new frame available - frame not captured
@@ -394,6 +398,8 @@ namespace ScreenLink
                 try
                 {
                     var result = m_outputDuplication.TryAcquireNextFrame(0, out var frameInfo, out screenResource);
+                    if (result.Code == SharpDX.DXGI.ResultCode.AccessLost.Result.Code)
+                        ReinitializeDuplication();
                     if (result.Failure || screenResource == null)
                     {
                         // No new frame available - frame not captured
