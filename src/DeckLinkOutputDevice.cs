@@ -88,11 +88,12 @@ namespace ScreenLink
         public DeckLinkOutputInvalidException() { }
     }
     /// <summary>
-    /// Any failure inside StartPlayback surfaces as this type.
+    /// Any failure inside StartPlayback surfaces as this type, the failure as its inner exception.
     /// </summary>
     class DeckLinkStartPlaybackException : Exception
     {
         public DeckLinkStartPlaybackException() { }
+        public DeckLinkStartPlaybackException(Exception innerException) : base(innerException.Message, innerException) { }
     }
     public class DeckLinkScheduledFrameCompletedEventArgs : EventArgs
     {
@@ -397,7 +398,8 @@ namespace ScreenLink
         /// Order matters. The frame rate is read first because the audio water level and
         /// StartScheduledPlayback use m_frameTimescale. The callbacks are set before
         /// BeginAudioPreroll so the audio callback reaches this object. The state becomes
-        /// Prerolling only after every step succeeded.
+        /// Prerolling only after every step succeeded; after a failed step, what was set up is
+        /// torn down as in StopPlayback and the state is Idle again.
         /// </summary>
         public void StartPlayback(DeckLinkAPI._BMDDisplayMode displayMode,
                                     DeckLinkAPI._BMDPixelFormat pixelFormat,
@@ -419,7 +421,7 @@ namespace ScreenLink
                 m_deckLinkOutput.SetAudioCallback(this);
 
                 // Set the video prerollSize output and audio buffer size
-                m_audioPrerollSize = (UInt32)((kVideoPrerollSize * 48000) / m_frameTimescale);
+                m_audioPrerollSize = (UInt32)((kVideoPrerollSize * m_frameDuration * 48000) / m_frameTimescale);
 
                 // If configured, set 444 output
                 if (HasSDIOutputConnection)
@@ -455,9 +457,20 @@ namespace ScreenLink
                     m_state = PlaybackState.Prerolling;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                throw new DeckLinkStartPlaybackException();
+                lock (m_lockState)
+                {
+                    m_state = PlaybackState.Prerolling;
+                }
+                try
+                {
+                    StopPlayback();
+                }
+                catch
+                {
+                }
+                throw new DeckLinkStartPlaybackException(e);
             }
         }
 

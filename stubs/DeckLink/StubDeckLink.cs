@@ -180,6 +180,8 @@ namespace DeckLinkStub
 
         public void EnableAudioOutput(_BMDAudioSampleRate sampleRate, _BMDAudioSampleType sampleType, uint channelCount, _BMDAudioOutputStreamType streamType)
         {
+            if (channelCount != 2 && channelCount != 8 && channelCount != 16)
+                throw new COMException("channel count not supported", E_INVALIDARG);
             lock (m_lock) { m_audioEnabled = true; }
         }
 

@@ -60,12 +60,20 @@ namespace ScreenLink.Tests
         }
 
         [Fact]
-        public void StartPlayback_OfAModeTheCardLacks_FailsAndStaysIdle()
+        public void StartPlayback_ThatFails_StaysIdle_AndLeavesNoOutputEnabled()
         {
             var device = new DeckLinkOutputDevice(new StubDeckLink("Card 1"), new ProfileCallback());
             Assert.Throws<DeckLinkStartPlaybackException>(() => device.StartPlayback(_BMDDisplayMode.bmdModePALp, _BMDPixelFormat.bmdFormat8BitYUV,
                 _BMDVideoOutputFlags.bmdVideoOutputFlagDefault, _BMDAudioSampleType.bmdAudioSampleType16bitInteger, 2, null));
             Assert.False(device.IsRunning);
+
+            // Audio fails after video output was enabled: video output is disabled again.
+            var e = Assert.Throws<DeckLinkStartPlaybackException>(() => device.StartPlayback(_BMDDisplayMode.bmdModeHD1080p30, _BMDPixelFormat.bmdFormat8BitYUV,
+                _BMDVideoOutputFlags.bmdVideoOutputFlagDefault, _BMDAudioSampleType.bmdAudioSampleType16bitInteger, 3, null));
+            Assert.IsType<System.Runtime.InteropServices.COMException>(e.InnerException);
+            Assert.False(device.IsRunning);
+            device.DeckLinkOutput.CreateVideoFrame(1920, 1080, 1920 * 2, _BMDPixelFormat.bmdFormat8BitYUV, _BMDFrameFlags.bmdFrameFlagDefault, out var frame);
+            Assert.ThrowsAny<Exception>(() => device.DeckLinkOutput.ScheduleVideoFrame(frame, 0, 1000, 30000));
         }
 
         [Fact]
