@@ -83,9 +83,7 @@ namespace ScreenLink
                     IntPtr hCursorBmp = CreateDIBSectionForPanoramic(hdcScreen, ref bmi, 0, out IntPtr pCursorBits, IntPtr.Zero, 0);
                     if (hCursorBmp == IntPtr.Zero || pCursorBits == IntPtr.Zero)
                     {
-                        // The outer finally block also calls DeleteDC on hdcScreen, so this path
-                        // releases the DC twice.
-                        DeleteDCForPanoramic(hdcScreen);
+                        // The outer finally block releases the DC.
                         return;
                     }
 

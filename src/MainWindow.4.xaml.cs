@@ -325,7 +325,7 @@ namespace ScreenLink {
 
         /// <summary>
         /// The gaps between the numbers only matter for their order. A DCI resolution sorts one
-        /// step below its non-DCI partner: 3999 against 4000, and 2099 against 2100.
+        /// step below its non-DCI partner: 7999 against 8000, 3999 against 4000, and 2099 against 2100.
         /// </summary>
         private int GetResolutionSortOrder(string resolution) {
             // Higher resolution = higher number
@@ -333,7 +333,9 @@ namespace ScreenLink {
 
             if (resolution.Contains("DCI")) {
                 // DCI formats
-                if (resolution.Contains("2160") || resolution.StartsWith("4K")) {
+                if (resolution.Contains("4320") || resolution.StartsWith("8K")) {
+                    return 7999; // 8K DCI (just below 8K UHD)
+                } else if (resolution.Contains("2160") || resolution.StartsWith("4K")) {
                     return 3999; // 4K DCI (just below 4K UHD)
                 } else if (resolution.Contains("2048") || resolution.StartsWith("2K")) {
                     return 2099; // 2K DCI (just below 2K)
@@ -341,7 +343,9 @@ namespace ScreenLink {
             }
 
             // Non-DCI formats
-            if (resolution.Contains("2160") || resolution.StartsWith("4K")) {
+            if (resolution.Contains("4320") || resolution.StartsWith("8K")) {
+                return 8000; // 8K UHD
+            } else if (resolution.Contains("2160") || resolution.StartsWith("4K")) {
                 return 4000; // 4K UHD
             } else if (resolution.StartsWith("2K")) {
                 return 2100; // 2K

@@ -175,7 +175,7 @@ namespace ScreenLink
                         long convertStart = m_debugTimer.ElapsedTicks;
 
                         // Stays false unless a GPU composite succeeds. It decides whether the CPU
-                        // fallback runs and whether averages are updated.
+                        // fallback runs.
                         bool usedGPUDirect = false;
 
                         if (!m_needsYUVConversion)
@@ -458,19 +458,14 @@ namespace ScreenLink
 
                         // Track stats
                         m_debugCaptureCount++;
-                        // Only accumulate averages when the GPU composite succeeded
-                        if (usedGPUDirect)
-                        {
-                            // Exponential moving average with a weight of 0.05. For example, an
-                            // average of 10 ms and a new sample of 30 ms gives 11 ms. Dropped
-                            // CPU-fallback frames do not pull the average.
-                            m_debugAvgCaptureMs = m_debugAvgCaptureMs * 0.95 + captureMs * 0.05;
-                            m_debugAvgConvertMs = m_debugAvgConvertMs * 0.95 + convertMs * 0.05;
-                            if (captureMs > m_debugMaxCaptureMs) m_debugMaxCaptureMs = captureMs;
-                            if (convertMs > m_debugMaxConvertMs) m_debugMaxConvertMs = convertMs;
-                        }
-                        // Set on every scheduled pass, including CPU composites, unlike the
-                        // averages above.
+                        // Exponential moving average with a weight of 0.05, over GPU and CPU
+                        // composites alike. For example, an average of 10 ms and a new sample of
+                        // 30 ms gives 11 ms. Dropped frames leave the loop before this point.
+                        m_debugAvgCaptureMs = m_debugAvgCaptureMs * 0.95 + captureMs * 0.05;
+                        m_debugAvgConvertMs = m_debugAvgConvertMs * 0.95 + convertMs * 0.05;
+                        if (captureMs > m_debugMaxCaptureMs) m_debugMaxCaptureMs = captureMs;
+                        if (convertMs > m_debugMaxConvertMs) m_debugMaxConvertMs = convertMs;
+                        // Set on every scheduled pass.
                         m_debugRawFrameMs = captureMs + convertMs;
 
                         // Detect frame congestion (raw frame time exceeds target frame duration)
@@ -514,7 +509,7 @@ namespace ScreenLink
                             // covers one interval only.
                             m_debugLastReportTime = nowMs;
                             m_debugCaptureCount = 0;
-                            m_debugLastTotalScheduled = m_totalFramesScheduled;
+                            m_debugLastTotalScheduled += scheduledDelta;
                             Interlocked.Exchange(ref m_debugCompletedCount, 0);
                             Interlocked.Exchange(ref m_debugFlushedCount, 0);
                             m_debugMaxCaptureMs = 0;
@@ -558,6 +553,8 @@ namespace ScreenLink
                         {
                             break;
                         }
+                        // Any other COM error is retried after the same 1 ms pause as below.
+                        Thread.Sleep(1);
                     }
                     catch (Exception ex)
                     {

@@ -533,9 +533,10 @@ namespace ScreenLink
                     catch (COMException comEx)
                     {
                         // E_ACCESSDENIED ends the thread. Any other COM error is swallowed and the
-                        // loop retries straight away.
+                        // loop retries after the same 1 ms sleep as below.
                         if (comEx.HResult == E_ACCESSDENIED)
                             break;
+                        Thread.Sleep(1);
                     }
                     catch (Exception ex)
                     {
@@ -605,9 +606,8 @@ namespace ScreenLink
 
             m_debugLastReportTime = nowMs;
             m_debugCaptureCount = 0;
-            // This is read without Interlocked, unlike the read at the top of the method, so it
-            // can differ slightly from the value used for scheduledDelta.
-            m_debugLastTotalScheduled = m_totalFramesScheduled;
+            // The total read for scheduledDelta, so the next delta starts where this one ended.
+            m_debugLastTotalScheduled += scheduledDelta;
             m_debugLastGpuCount = capture.GpuCaptureCount;
             m_debugLastCpuCount = capture.CpuCaptureCount;
             // Completed and flushed counts are zeroed with Interlocked because other threads

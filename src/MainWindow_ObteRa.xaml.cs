@@ -609,7 +609,7 @@ namespace ScreenLink
 
                             m_debugLastReportTime = currentTime;
                             m_debugCaptureCount = 0;
-                            m_debugLastTotalScheduled = m_totalFramesScheduled;
+                            m_debugLastTotalScheduled = currentTotalScheduled;
                             Interlocked.Exchange(ref m_debugCompletedCount, 0);
                         }
 

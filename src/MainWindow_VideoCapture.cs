@@ -486,7 +486,7 @@ namespace ScreenLink
                             if (!gpuComposeSuccess && !m_panoramicGpuCompositeFailLogged)
                             {
                                 m_panoramicGpuCompositeFailLogged = true;
-                                Debug.LogEvent("Panoramic Screen: GPU composite failed, using CPU fallback");
+                                Debug.LogEvent("Panoramic Screen: GPU composite failed, frame dropped");
                             }
 
                             // Draw cursor on panoramic frame
@@ -512,6 +512,8 @@ namespace ScreenLink
                         }
                         if (!gpuComposeSuccess)
                         {
+                            // The GPU path filled no CPU buffers this pass, so its frame is dropped.
+                            if (useGpuPath) continue;
                             ComposePanoramicFrameDirect(
                                 targetFrame,
                                 outputWidth, outputHeight,
