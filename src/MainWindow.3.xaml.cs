@@ -212,16 +212,16 @@ namespace ScreenLink
                         // Select Y based on whether we're on even or odd pixel
                         int y = (srcX & 1) == 0 ? y0 : y1;
 
-                        // BT.709 YUV to RGB conversion using fixed-point (16.16)
-                        // R = Y + 1.5748 * V
-                        // G = Y - 0.1873 * U - 0.4681 * V
-                        // B = Y + 1.8558 * U
-                        int C = y - 16;
+                        // BT.709 limited-range YUV to RGB conversion using fixed-point (16.16)
+                        // R = 1.1644 * (Y - 16) + 1.7927 * V
+                        // G = 1.1644 * (Y - 16) - 0.2132 * U - 0.5329 * V
+                        // B = 1.1644 * (Y - 16) + 2.1126 * U
+                        int C = ((y - 16) * 76309 + 32768) >> 16;
                         // Each coefficient is scaled by 65536, and adding 32768 before >> 16
-                        // rounds to nearest. Example: 1.5748 × 65536 ≈ 103206.
-                        int R = C + ((103206 * v + 32768) >> 16);
-                        int G = C - ((12276 * u + 32768) >> 16) - ((30679 * v + 32768) >> 16);
-                        int B = C + ((121620 * u + 32768) >> 16);
+                        // rounds to nearest. Example: 1.7927 × 65536 ≈ 117489.
+                        int R = C + ((117489 * v + 32768) >> 16);
+                        int G = C - ((13975 * u + 32768) >> 16) - ((34925 * v + 32768) >> 16);
+                        int B = C + ((138451 * u + 32768) >> 16);
 
                         // Clamp and write BGRA
                         byte* d = dstRow + dstX * 4;

@@ -888,11 +888,11 @@ namespace ScreenLink
                             }
                             else continue;
 
-                            // Convert to UYVY (Y U Y V)
-                            int py0 = (int)(0.299 * r0 + 0.587 * g0 + 0.114 * b0);
-                            int py1 = (int)(0.299 * r1 + 0.587 * g1 + 0.114 * b1);
-                            int cb = (int)(((b0 + b1) * 0.5 - (py0 + py1) * 0.5) * 0.564 + 128);
-                            int cr = (int)(((r0 + r1) * 0.5 - (py0 + py1) * 0.5) * 0.713 + 128);
+                            // Convert to UYVY (Y U Y V), BT.709 limited range as in the GPU composite
+                            int py0 = 16 + (int)(0.1826 * r0 + 0.6142 * g0 + 0.0620 * b0);
+                            int py1 = 16 + (int)(0.1826 * r1 + 0.6142 * g1 + 0.0620 * b1);
+                            int cb = (int)((-0.1006 * (r0 + r1) - 0.3386 * (g0 + g1) + 0.4392 * (b0 + b1)) * 0.5 + 128);
+                            int cr = (int)((0.4392 * (r0 + r1) - 0.3989 * (g0 + g1) - 0.0403 * (b0 + b1)) * 0.5 + 128);
 
                             // UYVY: Cb Y0 Cr Y1
                             // Layout: [U][Y0][V][Y1]

@@ -251,7 +251,7 @@ namespace ScreenLink
 
         /// <summary>
         /// Rebuilds the duplication for the same adapter and output on the existing device. If that
-        /// fails, the field stays null and every capture method returns false at its first check.
+        /// fails, the field stays null, and each capture method tries again before its first check.
         /// </summary>
         private void ReinitializeDuplication()
         {
@@ -286,6 +286,7 @@ namespace ScreenLink
         /// </summary>
         public unsafe bool CaptureToBuffer(IntPtr bufferPtr, int bufferSize)
         {
+            if (!m_disposed && m_outputDuplication == null) ReinitializeDuplication();
             if (m_disposed || m_outputDuplication == null || m_context == null || bufferPtr == IntPtr.Zero)
                 return false;
 
@@ -408,6 +409,7 @@ namespace ScreenLink
         /// <returns>True if successful, false if failed</returns>
         public unsafe bool CaptureRegionToBuffer(IntPtr bufferPtr, int bufferSize, int srcX, int srcY, int regionWidth, int regionHeight)
         {
+            if (!m_disposed && m_outputDuplication == null) ReinitializeDuplication();
             if (m_disposed || m_outputDuplication == null || m_context == null || bufferPtr == IntPtr.Zero)
                 return false;
 
@@ -573,6 +575,7 @@ namespace ScreenLink
         /// </summary>
         public unsafe bool CaptureDirectToFrame(IDeckLinkVideoFrame destFrame)
         {
+            if (!m_disposed && m_outputDuplication == null) ReinitializeDuplication();
             if (m_disposed || m_outputDuplication == null || m_context == null || destFrame == null)
                 return false;
 

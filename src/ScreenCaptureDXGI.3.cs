@@ -213,6 +213,7 @@ namespace ScreenLink
         {
             // Same flow as the RGB path, but with the UYVY shaders, output texture and staging
             // texture.
+            if (!m_disposed && m_outputDuplication == null) ReinitializeDuplication();
             if (!m_gpuAccelAvailable || m_csConvertScaleYUV == null)
                 return false;
 
@@ -387,6 +388,7 @@ namespace ScreenLink
         {
             // Keeps the captured frame on the GPU with no readback. Later GPU work reads it from
             // m_gpuCapturedTexture.
+            if (!m_disposed && m_outputDuplication == null) ReinitializeDuplication();
             if (!m_gpuAccelAvailable || m_gpuCapturedTexture == null)
                 return false;
 

@@ -31,7 +31,7 @@ namespace ScreenLink
             // whatever monitorCount holds, so an unused monitor 2 needs a zero dst width or
             // height. That makes its test always fail, and its divide never runs. Mapping example:
             // a 1920-wide source in a 960-wide region at x offset 480 gives u = 0.5 and srcX = 0.5
-            // × 1919 = 959.5, and the sampler receives 959.5 / 1920. Packing puts 0xFF in the low
+            // × 1919 = 959.5, and the sampler receives the texel centre 960 / 1920. Packing puts 0xFF in the low
             // byte, so little-endian memory reads A, R, G, B. Red (1,0,0) becomes 0x0000FFFF,
             // bytes FF FF 00 00.
             using (var csByteCodeComposite = ShaderBytecode.Compile(@"
@@ -104,7 +104,7 @@ namespace ScreenLink
                     float v = (float)(y - dst1Y) / (float)dst1Height;
                     float srcX = u * (float)(src1Width - 1);
                     float srcY = v * (float)(src1Height - 1);
-                    color = monitor1.SampleLevel(linearSampler, float2(srcX / (float)src1Width, srcY / (float)src1Height), 0);
+                    color = monitor1.SampleLevel(linearSampler, float2((srcX + 0.5f) / (float)src1Width, (srcY + 0.5f) / (float)src1Height), 0);
                 }
                 // Check if pixel is within monitor 2 region
                 else if (x >= dst2X && x < dst2X + dst2Width && y >= dst2Y && y < dst2Y + dst2Height)
@@ -113,7 +113,7 @@ namespace ScreenLink
                     float v = (float)(y - dst2Y) / (float)dst2Height;
                     float srcX = u * (float)(src2Width - 1);
                     float srcY = v * (float)(src2Height - 1);
-                    color = monitor2.SampleLevel(linearSampler, float2(srcX / (float)src2Width, srcY / (float)src2Height), 0);
+                    color = monitor2.SampleLevel(linearSampler, float2((srcX + 0.5f) / (float)src2Width, (srcY + 0.5f) / (float)src2Height), 0);
                 }
                 // Check if pixel is within monitor 3 region (if present)
                 else if (monitorCount >= 3 && x >= dst3X && x < dst3X + dst3Width && y >= dst3Y && y < dst3Y + dst3Height)
@@ -122,7 +122,7 @@ namespace ScreenLink
                     float v = (float)(y - dst3Y) / (float)dst3Height;
                     float srcX = u * (float)(src3Width - 1);
                     float srcY = v * (float)(src3Height - 1);
-                    color = monitor3.SampleLevel(linearSampler, float2(srcX / (float)src3Width, srcY / (float)src3Height), 0);
+                    color = monitor3.SampleLevel(linearSampler, float2((srcX + 0.5f) / (float)src3Width, (srcY + 0.5f) / (float)src3Height), 0);
                 }
                 // Check if pixel is within monitor 4 region (if present)
                 else if (monitorCount >= 4 && x >= dst4X && x < dst4X + dst4Width && y >= dst4Y && y < dst4Y + dst4Height)
@@ -131,7 +131,7 @@ namespace ScreenLink
                     float v = (float)(y - dst4Y) / (float)dst4Height;
                     float srcX = u * (float)(src4Width - 1);
                     float srcY = v * (float)(src4Height - 1);
-                    color = monitor4.SampleLevel(linearSampler, float2(srcX / (float)src4Width, srcY / (float)src4Height), 0);
+                    color = monitor4.SampleLevel(linearSampler, float2((srcX + 0.5f) / (float)src4Width, (srcY + 0.5f) / (float)src4Height), 0);
                 }
 
                 // B8G8R8A8_UNorm sampled gives: color.r=R, color.g=G, color.b=B
@@ -217,9 +217,9 @@ namespace ScreenLink
             RWTexture2D<uint> output : register(u0);  // UYVY as R32_UINT
 
             // BT.709 coefficients
-            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f);
-            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f);
-            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f);
+            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f) * (219.0f / 255.0f);
+            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f) * (224.0f / 255.0f);
+            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f) * (224.0f / 255.0f);
 
             // Helper function to sample composite (returns RGB)
             float3 SampleComposite(uint px, uint py)
@@ -233,7 +233,7 @@ namespace ScreenLink
                     float v = (float)(py - dst1Y) / (float)dst1Height;
                     float srcX = u * (float)(src1Width - 1);
                     float srcY = v * (float)(src1Height - 1);
-                    color = monitor1.SampleLevel(linearSampler, float2(srcX / (float)src1Width, srcY / (float)src1Height), 0);
+                    color = monitor1.SampleLevel(linearSampler, float2((srcX + 0.5f) / (float)src1Width, (srcY + 0.5f) / (float)src1Height), 0);
                 }
                 // Check if pixel is within monitor 2 region
                 else if (px >= dst2X && px < dst2X + dst2Width && py >= dst2Y && py < dst2Y + dst2Height)
@@ -242,7 +242,7 @@ namespace ScreenLink
                     float v = (float)(py - dst2Y) / (float)dst2Height;
                     float srcX = u * (float)(src2Width - 1);
                     float srcY = v * (float)(src2Height - 1);
-                    color = monitor2.SampleLevel(linearSampler, float2(srcX / (float)src2Width, srcY / (float)src2Height), 0);
+                    color = monitor2.SampleLevel(linearSampler, float2((srcX + 0.5f) / (float)src2Width, (srcY + 0.5f) / (float)src2Height), 0);
                 }
                 // Check if pixel is within monitor 3 region (if present)
                 else if (monitorCount >= 3 && px >= dst3X && px < dst3X + dst3Width && py >= dst3Y && py < dst3Y + dst3Height)
@@ -251,7 +251,7 @@ namespace ScreenLink
                     float v = (float)(py - dst3Y) / (float)dst3Height;
                     float srcX = u * (float)(src3Width - 1);
                     float srcY = v * (float)(src3Height - 1);
-                    color = monitor3.SampleLevel(linearSampler, float2(srcX / (float)src3Width, srcY / (float)src3Height), 0);
+                    color = monitor3.SampleLevel(linearSampler, float2((srcX + 0.5f) / (float)src3Width, (srcY + 0.5f) / (float)src3Height), 0);
                 }
                 // Check if pixel is within monitor 4 region (if present)
                 else if (monitorCount >= 4 && px >= dst4X && px < dst4X + dst4Width && py >= dst4Y && py < dst4Y + dst4Height)
@@ -260,7 +260,7 @@ namespace ScreenLink
                     float v = (float)(py - dst4Y) / (float)dst4Height;
                     float srcX = u * (float)(src4Width - 1);
                     float srcY = v * (float)(src4Height - 1);
-                    color = monitor4.SampleLevel(linearSampler, float2(srcX / (float)src4Width, srcY / (float)src4Height), 0);
+                    color = monitor4.SampleLevel(linearSampler, float2((srcX + 0.5f) / (float)src4Width, (srcY + 0.5f) / (float)src4Height), 0);
                 }
 
                 return color.rgb;
@@ -309,9 +309,9 @@ namespace ScreenLink
                 // output UAV is therefore destWidth / 2 texels wide, and the X dispatch needs
                 // ceil(destWidth / 32) groups; a 1920-wide frame gives 960 texels and 60 groups.
                 // Luma is computed per pixel. Chroma comes from the averaged RGB of the pair,
-                // which is the same as averaging U and V because the conversion is linear. Offsets
-                // of 16 and 128, with clamps of 16–235 for luma and 16–240 for chroma, give
-                // limited range. The U and V coefficients each sum to zero, so any grey maps to
+                // which is the same as averaging U and V because the conversion is linear. The
+                // coefficients are scaled by 219/255 and 224/255 and offset by 16 and 128, with
+                // clamps of 16–235 for luma and 16–240 for chroma, for limited range. The U and V coefficients each sum to zero, so any grey maps to
                 // 128. A black pair packs to 0x10801080, bytes 80 10 80 10, which is U Y0 V Y1.
                 m_csMultiMonitorCompositeYUV = new ComputeShader(m_device, csByteCodeCompositeYUV);
             }
@@ -515,9 +515,9 @@ namespace ScreenLink
             Texture2D<float4> monitor4 : register(t3);
             RWTexture2D<uint> output : register(u0);
 
-            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f);
-            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f);
-            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f);
+            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f) * (219.0f / 255.0f);
+            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f) * (224.0f / 255.0f);
+            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f) * (224.0f / 255.0f);
 
             float cubicWeight(float x)
             {
@@ -839,9 +839,9 @@ namespace ScreenLink
             RWTexture2D<uint> output : register(u0);
 
             static const float PI = 3.14159265359f;
-            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f);
-            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f);
-            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f);
+            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f) * (219.0f / 255.0f);
+            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f) * (224.0f / 255.0f);
+            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f) * (224.0f / 255.0f);
 
             float lanczosWeight(float x, float a)
             {

@@ -118,11 +118,11 @@ namespace ScreenLink
             // invOutputScale with no vertical offset. A monitor owns normX from its NormLeft up
             // to, but not including, its NormRight. Monitors are tested in order 1 to 4 and the
             // first match wins; only the first monitorCount are tested at all. Pixels no monitor
-            // covers stay opaque black. The local position is scaled by InvScale, then divided by
-            // the source size for the sampler. For example, with invOutputScale 2, viewportX 100
-            // and x 50, normX is 200. A monitor with NormLeft 0 and InvScale 1 then reads local X
-            // 200, and in a 1920-wide source u = 200/1920. Colour is rounded to 0..255 and packed
-            // low byte first as 0xFF, R, G, B.
+            // covers stay opaque black. The local position is scaled by InvScale, moved to the
+            // texel centre, then divided by the source size for the sampler. For example, with
+            // invOutputScale 2, viewportX 100 and x 50, normX is 200. A monitor with NormLeft 0 and
+            // InvScale 1 then reads local X 200, and in a 1920-wide source u = 200.5/1920. Colour
+            // is rounded to 0..255 and packed low byte first as 0xFF, R, G, B.
             string panoramicBilinearCode = commonShaderHeader + @"
             [numthreads(16, 16, 1)]
             void main(uint3 dispatchThreadId : SV_DispatchThreadID)
@@ -140,28 +140,28 @@ namespace ScreenLink
                 {
                     float localX = (normX - mon1NormLeft) * mon1InvScale;
                     float localY = normY * mon1InvScale;
-                    float2 uv = float2(localX / mon1SrcWidth, localY / mon1SrcHeight);
+                    float2 uv = float2((localX + 0.5f) / mon1SrcWidth, (localY + 0.5f) / mon1SrcHeight);
                     color = monitor1.SampleLevel(linearSampler, uv, 0);
                 }
                 else if (monitorCount >= 2 && normX >= mon2NormLeft && normX < mon2NormRight)
                 {
                     float localX = (normX - mon2NormLeft) * mon2InvScale;
                     float localY = normY * mon2InvScale;
-                    float2 uv = float2(localX / mon2SrcWidth, localY / mon2SrcHeight);
+                    float2 uv = float2((localX + 0.5f) / mon2SrcWidth, (localY + 0.5f) / mon2SrcHeight);
                     color = monitor2.SampleLevel(linearSampler, uv, 0);
                 }
                 else if (monitorCount >= 3 && normX >= mon3NormLeft && normX < mon3NormRight)
                 {
                     float localX = (normX - mon3NormLeft) * mon3InvScale;
                     float localY = normY * mon3InvScale;
-                    float2 uv = float2(localX / mon3SrcWidth, localY / mon3SrcHeight);
+                    float2 uv = float2((localX + 0.5f) / mon3SrcWidth, (localY + 0.5f) / mon3SrcHeight);
                     color = monitor3.SampleLevel(linearSampler, uv, 0);
                 }
                 else if (monitorCount >= 4 && normX >= mon4NormLeft && normX < mon4NormRight)
                 {
                     float localX = (normX - mon4NormLeft) * mon4InvScale;
                     float localY = normY * mon4InvScale;
-                    float2 uv = float2(localX / mon4SrcWidth, localY / mon4SrcHeight);
+                    float2 uv = float2((localX + 0.5f) / mon4SrcWidth, (localY + 0.5f) / mon4SrcHeight);
                     color = monitor4.SampleLevel(linearSampler, uv, 0);
                 }
 
@@ -186,14 +186,14 @@ namespace ScreenLink
             // texel at column x / 2. The output texture and the dispatch are therefore half as
             // wide as destWidth, while the bounds test still uses the full destWidth. Each pixel
             // gets its own luma, but both share one U and V taken from their averaged colour.
-            // Bytes are stored low to high as U, Y0, V, Y1. Luma starts at 16/255 and chroma is
-            // centred on 128/255. On the 0..255 scale, luma is then clamped to 16..235 and chroma
-            // to 16..240. For pure white the luma sum is 16/255 + 1.0, clamped to 235, and U and V
-            // both come to 128. For black, luma is 16 and U and V are 128.
+            // Bytes are stored low to high as U, Y0, V, Y1. Luma is scaled to 219/255 from 16/255
+            // and chroma to 224/255 around 128/255. On the 0..255 scale, luma is then clamped to
+            // 16..235 and chroma to 16..240. For pure white the luma sum is (16 + 219)/255, 235,
+            // and U and V both come to 128. For black, luma is 16 and U and V are 128.
             string panoramicBilinearYUVCode = commonShaderHeader + @"
-            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f);
-            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f);
-            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f);
+            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f) * (219.0f / 255.0f);
+            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f) * (224.0f / 255.0f);
+            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f) * (224.0f / 255.0f);
 
             float3 SamplePanoramic(uint px, uint py)
             {
@@ -205,25 +205,25 @@ namespace ScreenLink
                 {
                     float localX = (normX - mon1NormLeft) * mon1InvScale;
                     float localY = normY * mon1InvScale;
-                    color = monitor1.SampleLevel(linearSampler, float2(localX / mon1SrcWidth, localY / mon1SrcHeight), 0);
+                    color = monitor1.SampleLevel(linearSampler, float2((localX + 0.5f) / mon1SrcWidth, (localY + 0.5f) / mon1SrcHeight), 0);
                 }
                 else if (monitorCount >= 2 && normX >= mon2NormLeft && normX < mon2NormRight)
                 {
                     float localX = (normX - mon2NormLeft) * mon2InvScale;
                     float localY = normY * mon2InvScale;
-                    color = monitor2.SampleLevel(linearSampler, float2(localX / mon2SrcWidth, localY / mon2SrcHeight), 0);
+                    color = monitor2.SampleLevel(linearSampler, float2((localX + 0.5f) / mon2SrcWidth, (localY + 0.5f) / mon2SrcHeight), 0);
                 }
                 else if (monitorCount >= 3 && normX >= mon3NormLeft && normX < mon3NormRight)
                 {
                     float localX = (normX - mon3NormLeft) * mon3InvScale;
                     float localY = normY * mon3InvScale;
-                    color = monitor3.SampleLevel(linearSampler, float2(localX / mon3SrcWidth, localY / mon3SrcHeight), 0);
+                    color = monitor3.SampleLevel(linearSampler, float2((localX + 0.5f) / mon3SrcWidth, (localY + 0.5f) / mon3SrcHeight), 0);
                 }
                 else if (monitorCount >= 4 && normX >= mon4NormLeft && normX < mon4NormRight)
                 {
                     float localX = (normX - mon4NormLeft) * mon4InvScale;
                     float localY = normY * mon4InvScale;
-                    color = monitor4.SampleLevel(linearSampler, float2(localX / mon4SrcWidth, localY / mon4SrcHeight), 0);
+                    color = monitor4.SampleLevel(linearSampler, float2((localX + 0.5f) / mon4SrcWidth, (localY + 0.5f) / mon4SrcHeight), 0);
                 }
                 return color.rgb;
             }
@@ -367,9 +367,9 @@ namespace ScreenLink
             // bicubic sampling. The six kernels keep their mapping and packing code duplicated, so
             // a change to one needs the same change in its siblings.
             string panoramicBicubicYUVCode = commonShaderHeader + bicubicHelpers + @"
-            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f);
-            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f);
-            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f);
+            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f) * (219.0f / 255.0f);
+            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f) * (224.0f / 255.0f);
+            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f) * (224.0f / 255.0f);
 
             float3 SamplePanoramicBicubic(uint px, uint py)
             {
@@ -438,12 +438,12 @@ namespace ScreenLink
                 s_bytecodePanoramicBicubicYUV = result.Bytecode.Data;
             }
 
-            // Lanczos with three lobes. When a source is larger than the output, scaleX or scaleY
-            // goes above 1 and stretches the kernel by that factor; upscaling keeps it at 1. The
-            // reach on each side is capped at 6 texels, so one pixel reads at most 13 by 13 texels
-            // and strong reductions see a truncated kernel. For example, 3840 source over 1920
-            // output gives scale 2 and a reach of ceil(3 * 2) = 6. 7680 over 1920 gives scale 4
-            // and a reach of ceil(12), capped to 6. lanczosWeight returns 1 at 0 to avoid the 0/0
+            // Lanczos with three lobes. scale is the monitor's source texels per output pixel,
+            // invOutputScale times its InvScale. Above 1 it stretches the kernel by that factor;
+            // upscaling keeps it at 1. The reach on each side is capped at 6 texels, so one pixel
+            // reads at most 13 by 13 texels and strong reductions see a truncated kernel. For
+            // example, scale 2 gives a reach of ceil(3 * 2) = 6, and scale 4 a reach of ceil(12),
+            // capped to 6. lanczosWeight returns 1 at 0 to avoid the 0/0
             // of the sinc form. Edge texels repeat past the border, weights are divided by their
             // sum, and saturate clamps the ringing from negative lobes. A non-positive sum gives
             // opaque black.
@@ -458,13 +458,13 @@ namespace ScreenLink
                 return (a * sin(pix) * sin(pix / a)) / (pix * pix);
             }
 
-            float4 sampleLanczosTex(Texture2D<float4> tex, uint srcW, uint srcH, uint dstW, uint dstH, float srcX, float srcY)
+            float4 sampleLanczosTex(Texture2D<float4> tex, uint srcW, uint srcH, float scale, float srcX, float srcY)
             {
                 int x0 = (int)floor(srcX);
                 int y0 = (int)floor(srcY);
 
-                float scaleX = max(1.0f, (float)srcW / (float)dstW);
-                float scaleY = max(1.0f, (float)srcH / (float)dstH);
+                float scaleX = max(1.0f, scale);
+                float scaleY = scaleX;
                 float a = 3.0f;
 
                 int supportX = min((int)ceil(a * scaleX), 6);
@@ -494,9 +494,7 @@ namespace ScreenLink
             }
             ";
 
-            // sampleLanczosTex compares one monitor's source width with the full destWidth passed
-            // here. With destWidth or destHeight 0, every thread returns at the bounds test first,
-            // so that ratio never divides by zero.
+            // Each monitor's scale passed to sampleLanczosTex is invOutputScale times its InvScale.
             string panoramicLanczosCode = commonShaderHeader + lanczosHelpers + @"
             [numthreads(16, 16, 1)]
             void main(uint3 dispatchThreadId : SV_DispatchThreadID)
@@ -513,25 +511,25 @@ namespace ScreenLink
                 {
                     float localX = (normX - mon1NormLeft) * mon1InvScale;
                     float localY = normY * mon1InvScale;
-                    color = sampleLanczosTex(monitor1, mon1SrcWidth, mon1SrcHeight, destWidth, destHeight, localX, localY);
+                    color = sampleLanczosTex(monitor1, mon1SrcWidth, mon1SrcHeight, invOutputScale * mon1InvScale, localX, localY);
                 }
                 else if (monitorCount >= 2 && normX >= mon2NormLeft && normX < mon2NormRight)
                 {
                     float localX = (normX - mon2NormLeft) * mon2InvScale;
                     float localY = normY * mon2InvScale;
-                    color = sampleLanczosTex(monitor2, mon2SrcWidth, mon2SrcHeight, destWidth, destHeight, localX, localY);
+                    color = sampleLanczosTex(monitor2, mon2SrcWidth, mon2SrcHeight, invOutputScale * mon2InvScale, localX, localY);
                 }
                 else if (monitorCount >= 3 && normX >= mon3NormLeft && normX < mon3NormRight)
                 {
                     float localX = (normX - mon3NormLeft) * mon3InvScale;
                     float localY = normY * mon3InvScale;
-                    color = sampleLanczosTex(monitor3, mon3SrcWidth, mon3SrcHeight, destWidth, destHeight, localX, localY);
+                    color = sampleLanczosTex(monitor3, mon3SrcWidth, mon3SrcHeight, invOutputScale * mon3InvScale, localX, localY);
                 }
                 else if (monitorCount >= 4 && normX >= mon4NormLeft && normX < mon4NormRight)
                 {
                     float localX = (normX - mon4NormLeft) * mon4InvScale;
                     float localY = normY * mon4InvScale;
-                    color = sampleLanczosTex(monitor4, mon4SrcWidth, mon4SrcHeight, destWidth, destHeight, localX, localY);
+                    color = sampleLanczosTex(monitor4, mon4SrcWidth, mon4SrcHeight, invOutputScale * mon4InvScale, localX, localY);
                 }
 
                 uint r = (uint)(color.r * 255.0f + 0.5f);
@@ -548,9 +546,9 @@ namespace ScreenLink
 
             // Lanczos counterpart of the bilinear YUV kernel, with the same packing and ranges.
             string panoramicLanczosYUVCode = commonShaderHeader + lanczosHelpers + @"
-            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f);
-            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f);
-            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f);
+            static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f) * (219.0f / 255.0f);
+            static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f) * (224.0f / 255.0f);
+            static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f) * (224.0f / 255.0f);
 
             float3 SamplePanoramicLanczos(uint px, uint py)
             {
@@ -562,25 +560,25 @@ namespace ScreenLink
                 {
                     float localX = (normX - mon1NormLeft) * mon1InvScale;
                     float localY = normY * mon1InvScale;
-                    color = sampleLanczosTex(monitor1, mon1SrcWidth, mon1SrcHeight, destWidth, destHeight, localX, localY);
+                    color = sampleLanczosTex(monitor1, mon1SrcWidth, mon1SrcHeight, invOutputScale * mon1InvScale, localX, localY);
                 }
                 else if (monitorCount >= 2 && normX >= mon2NormLeft && normX < mon2NormRight)
                 {
                     float localX = (normX - mon2NormLeft) * mon2InvScale;
                     float localY = normY * mon2InvScale;
-                    color = sampleLanczosTex(monitor2, mon2SrcWidth, mon2SrcHeight, destWidth, destHeight, localX, localY);
+                    color = sampleLanczosTex(monitor2, mon2SrcWidth, mon2SrcHeight, invOutputScale * mon2InvScale, localX, localY);
                 }
                 else if (monitorCount >= 3 && normX >= mon3NormLeft && normX < mon3NormRight)
                 {
                     float localX = (normX - mon3NormLeft) * mon3InvScale;
                     float localY = normY * mon3InvScale;
-                    color = sampleLanczosTex(monitor3, mon3SrcWidth, mon3SrcHeight, destWidth, destHeight, localX, localY);
+                    color = sampleLanczosTex(monitor3, mon3SrcWidth, mon3SrcHeight, invOutputScale * mon3InvScale, localX, localY);
                 }
                 else if (monitorCount >= 4 && normX >= mon4NormLeft && normX < mon4NormRight)
                 {
                     float localX = (normX - mon4NormLeft) * mon4InvScale;
                     float localY = normY * mon4InvScale;
-                    color = sampleLanczosTex(monitor4, mon4SrcWidth, mon4SrcHeight, destWidth, destHeight, localX, localY);
+                    color = sampleLanczosTex(monitor4, mon4SrcWidth, mon4SrcHeight, invOutputScale * mon4InvScale, localX, localY);
                 }
                 return color.rgb;
             }

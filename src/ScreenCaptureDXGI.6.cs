@@ -80,13 +80,13 @@ namespace ScreenLink
                             }
 
                             // Calculate YUV for both pixels
-                            int y1 = 16 + ((13933 * r1 + 46871 * g1 + 4732 * b1 + 32768) >> 16);
+                            int y1 = 16 + ((11966 * r1 + 40254 * g1 + 4064 * b1 + 32768) >> 16);
                             // Luma uses fixed point with a 16-bit fraction. The three weights add
-                            // up to 65536, so a grey input g gives 16 + g before the clamp (g =
-                            // 100 gives 116). Adding 32768 before the shift rounds to nearest
-                            // instead of down. The largest sum, 255 * 65536, is far inside int
-                            // range.
-                            int y2 = 16 + ((13933 * r2 + 46871 * g2 + 4732 * b2 + 32768) >> 16);
+                            // up to 65536 * 219 / 255, so a grey input g gives 16 + g * 219 / 255
+                            // (g = 100 gives 102, g = 255 gives 235). Adding 32768 before the shift
+                            // rounds to nearest instead of down. The largest sum, 255 * 65536, is
+                            // far inside int range.
+                            int y2 = 16 + ((11966 * r2 + 40254 * g2 + 4064 * b2 + 32768) >> 16);
 
                             // Average for UV
                             int avgB = (b1 + b2 + 1) >> 1;
@@ -99,8 +99,8 @@ namespace ScreenLink
                             // ones. There is one U and V pair per two pixels, which is why both
                             // colours are averaged first. The +1 rounds half up, so 10 and 11
                             // average to 11.
-                            int u = 128 + ((-7508 * avgR - 25259 * avgG + 32767 * avgB + 32768) >> 16);
-                            int v = 128 + ((32767 * avgR - 29763 * avgG - 3004 * avgB + 32768) >> 16);
+                            int u = 128 + ((-6595 * avgR - 22189 * avgG + 28784 * avgB + 32768) >> 16);
+                            int v = 128 + ((28784 * avgR - 26145 * avgG - 2639 * avgB + 32768) >> 16);
 
                             // Chroma is clamped to 16 to 240 and luma to 16 to 235 before the byte
                             // cast, so out-of-range values saturate instead of wrapping.
@@ -211,16 +211,16 @@ namespace ScreenLink
                             }
 
                             // Convert to YUV
-                            int yVal1 = 16 + ((13933 * rint + 46871 * gint + 4732 * bint + 32768) >> 16);
-                            int yVal2 = 16 + ((13933 * rint2 + 46871 * gint2 + 4732 * bint2 + 32768) >> 16);
+                            int yVal1 = 16 + ((11966 * rint + 40254 * gint + 4064 * bint + 32768) >> 16);
+                            int yVal2 = 16 + ((11966 * rint2 + 40254 * gint2 + 4064 * bint2 + 32768) >> 16);
 
                             // Average colors for UV
                             int avgB = (bint + bint2 + 1) >> 1;
                             int avgG = (gint + gint2 + 1) >> 1;
                             int avgR = (rint + rint2 + 1) >> 1;
 
-                            int u = 128 + ((-7508 * avgR - 25259 * avgG + 32767 * avgB + 32768) >> 16);
-                            int v = 128 + ((32767 * avgR - 29763 * avgG - 3004 * avgB + 32768) >> 16);
+                            int u = 128 + ((-6595 * avgR - 22189 * avgG + 28784 * avgB + 32768) >> 16);
+                            int v = 128 + ((28784 * avgR - 26145 * avgG - 2639 * avgB + 32768) >> 16);
 
                             dstRow[x * 2] = (byte)Math.Max(16, Math.Min(240, u));
                             dstRow[x * 2 + 1] = (byte)Math.Max(16, Math.Min(235, yVal1));
@@ -338,16 +338,16 @@ namespace ScreenLink
                             }
 
                             // Convert to YUV
-                            int yVal1 = 16 + ((13933 * rint + 46871 * gint + 4732 * bint + 32768) >> 16);
-                            int yVal2 = 16 + ((13933 * rint2 + 46871 * gint2 + 4732 * bint2 + 32768) >> 16);
+                            int yVal1 = 16 + ((11966 * rint + 40254 * gint + 4064 * bint + 32768) >> 16);
+                            int yVal2 = 16 + ((11966 * rint2 + 40254 * gint2 + 4064 * bint2 + 32768) >> 16);
 
                             // Average colors for UV
                             int avgB = (bint + bint2 + 1) >> 1;
                             int avgG = (gint + gint2 + 1) >> 1;
                             int avgR = (rint + rint2 + 1) >> 1;
 
-                            int u = 128 + ((-7508 * avgR - 25259 * avgG + 32767 * avgB + 32768) >> 16);
-                            int v = 128 + ((32767 * avgR - 29763 * avgG - 3004 * avgB + 32768) >> 16);
+                            int u = 128 + ((-6595 * avgR - 22189 * avgG + 28784 * avgB + 32768) >> 16);
+                            int v = 128 + ((28784 * avgR - 26145 * avgG - 2639 * avgB + 32768) >> 16);
 
                             dstRow[x * 2] = (byte)Math.Max(16, Math.Min(240, u));
                             dstRow[x * 2 + 1] = (byte)Math.Max(16, Math.Min(235, yVal1));
@@ -444,16 +444,16 @@ namespace ScreenLink
                             // Convert BGRA interpolated values to YUV (inline, fixed-point)
 
                             // Calculate YUV for both pixels
-                            int y1 = 16 + ((13933 * r1 + 46871 * g1 + 4732 * b1 + 32768) >> 16);
-                            int y2 = 16 + ((13933 * r2 + 46871 * g2 + 4732 * b2 + 32768) >> 16);
+                            int y1 = 16 + ((11966 * r1 + 40254 * g1 + 4064 * b1 + 32768) >> 16);
+                            int y2 = 16 + ((11966 * r2 + 40254 * g2 + 4064 * b2 + 32768) >> 16);
 
                             // For UV, use average of both pixels
                             int avgB = (b1 + b2 + 1) >> 1;
                             int avgG = (g1 + g2 + 1) >> 1;
                             int avgR = (r1 + r2 + 1) >> 1;
 
-                            int u = 128 + ((-7508 * avgR - 25259 * avgG + 32767 * avgB + 32768) >> 16);
-                            int v = 128 + ((32767 * avgR - 29763 * avgG - 3004 * avgB + 32768) >> 16);
+                            int u = 128 + ((-6595 * avgR - 22189 * avgG + 28784 * avgB + 32768) >> 16);
+                            int v = 128 + ((28784 * avgR - 26145 * avgG - 2639 * avgB + 32768) >> 16);
 
                             // Clamp to video range
                             y1 = y1 < 16 ? 16 : (y1 > 235 ? 235 : y1);
@@ -985,15 +985,15 @@ namespace ScreenLink
                     // An odd width repeats the last pixel, as the scaled conversion does.
                     byte* px2 = (x + 1 < width) ? px1 + 4 : px1;
 
-                    int y1 = 16 + ((13933 * px1[2] + 46871 * px1[1] + 4732 * px1[0] + 32768) >> 16);
-                    int y2 = 16 + ((13933 * px2[2] + 46871 * px2[1] + 4732 * px2[0] + 32768) >> 16);
+                    int y1 = 16 + ((11966 * px1[2] + 40254 * px1[1] + 4064 * px1[0] + 32768) >> 16);
+                    int y2 = 16 + ((11966 * px2[2] + 40254 * px2[1] + 4064 * px2[0] + 32768) >> 16);
 
                     int avgB = (px1[0] + px2[0] + 1) >> 1;
                     int avgG = (px1[1] + px2[1] + 1) >> 1;
                     int avgR = (px1[2] + px2[2] + 1) >> 1;
 
-                    int u = 128 + ((-7508 * avgR - 25259 * avgG + 32767 * avgB + 32768) >> 16);
-                    int v = 128 + ((32767 * avgR - 29763 * avgG - 3004 * avgB + 32768) >> 16);
+                    int u = 128 + ((-6595 * avgR - 22189 * avgG + 28784 * avgB + 32768) >> 16);
+                    int v = 128 + ((28784 * avgR - 26145 * avgG - 2639 * avgB + 32768) >> 16);
 
                     dstRow[x * 2] = (byte)Math.Max(16, Math.Min(240, u));
                     dstRow[x * 2 + 1] = (byte)Math.Max(16, Math.Min(235, y1));

@@ -342,13 +342,14 @@ namespace ScreenLink
                                         int y1Bg = pixel[3] - 16;
                                         // Cb and Cr are shared by the pair; only the luma byte
                                         // differs between the even and the odd pixel.
-                                        int yBg = isEvenPixel ? y0Bg : y1Bg;
-                                        // 8.8 fixed-point factors: 403/256 ≈ 1.574, 48/256 ≈
-                                        // 0.188, 120/256 ≈ 0.469, 475/256 ≈ 1.855. Out-of-gamut
+                                        int yBg = ((isEvenPixel ? y0Bg : y1Bg) * 298) >> 8;
+                                        // Limited range back to 0-255, 8.8 fixed-point factors:
+                                        // 298/256 ≈ 255/219, 459/256 ≈ 1.793, 55/256 ≈ 0.213,
+                                        // 137/256 ≈ 0.533, 541/256 ≈ 2.112. Out-of-gamut
                                         // combinations can leave 0-255, hence the clamps.
-                                        int bgR = yBg + ((vBg * 403) >> 8);
-                                        int bgG = yBg - ((uBg * 48) >> 8) - ((vBg * 120) >> 8);
-                                        int bgB = yBg + ((uBg * 475) >> 8);
+                                        int bgR = yBg + ((vBg * 459) >> 8);
+                                        int bgG = yBg - ((uBg * 55) >> 8) - ((vBg * 137) >> 8);
+                                        int bgB = yBg + ((uBg * 541) >> 8);
                                         bgR = Math.Max(0, Math.Min(255, bgR));
                                         bgG = Math.Max(0, Math.Min(255, bgG));
                                         bgB = Math.Max(0, Math.Min(255, bgB));
@@ -372,15 +373,15 @@ namespace ScreenLink
                                         }
 
                                         // Convert to YCbCr 709 limited range (16.16 fixed point)
-                                        int yOut = 16 + ((13933 * outR + 46871 * outG + 4732 * outB + 32768) >> 16);
-                                        // The luma weights sum to 65536, so a grey of value v
-                                        // gives Y = 16 + v, and greys above 219 clamp to 235.
+                                        int yOut = 16 + ((11966 * outR + 40254 * outG + 4064 * outB + 32768) >> 16);
+                                        // The luma weights sum to 65536 * 219 / 255, so a grey of
+                                        // value v gives Y = 16 + v * 219 / 255, 235 for white.
                                         // Adding 32768 rounds to nearest before the shift.
                                         yOut = Math.Max(16, Math.Min(235, yOut));
                                         // The Cb weights and the Cr weights each sum to 0, so any
                                         // grey (r=g=b) lands on the neutral 128.
-                                        int cbOut = 128 + ((-7508 * outR - 25259 * outG + 32767 * outB + 32768) >> 16);
-                                        int crOut = 128 + ((32767 * outR - 29763 * outG - 3004 * outB + 32768) >> 16);
+                                        int cbOut = 128 + ((-6595 * outR - 22189 * outG + 28784 * outB + 32768) >> 16);
+                                        int crOut = 128 + ((28784 * outR - 26145 * outG - 2639 * outB + 32768) >> 16);
                                         cbOut = Math.Max(16, Math.Min(240, cbOut));
                                         crOut = Math.Max(16, Math.Min(240, crOut));
 
@@ -820,13 +821,13 @@ namespace ScreenLink
 
                                     // Convert cursor color to YCbCr 709 limited range
                                     // Match FFmpeg's formula: Kr=0.2126, Kb=0.0722, Kg=0.7152
-                                    int yCursor = 16 + (int)(0.2126f * r + 0.7152f * g + 0.0722f * b);
+                                    int yCursor = 16 + (int)((0.2126f * r + 0.7152f * g + 0.0722f * b) * (219f / 255f));
                                     // The float casts truncate rather than round, so results can
                                     // sit one below the fixed-point path in
                                     // DrawCursorOnUYVYBuffer. The Cb and Cr coefficients each sum
                                     // to 0, so greys stay at 128.
-                                    int cbCursor = 128 + (int)(-0.1146f * r - 0.3854f * g + 0.5f * b);
-                                    int crCursor = 128 + (int)(0.5f * r - 0.4542f * g - 0.0458f * b);
+                                    int cbCursor = 128 + (int)((-0.1146f * r - 0.3854f * g + 0.5f * b) * (224f / 255f));
+                                    int crCursor = 128 + (int)((0.5f * r - 0.4542f * g - 0.0458f * b) * (224f / 255f));
                                     yCursor = Math.Max(16, Math.Min(235, yCursor));
                                     cbCursor = Math.Max(16, Math.Min(240, cbCursor));
                                     crCursor = Math.Max(16, Math.Min(240, crCursor));

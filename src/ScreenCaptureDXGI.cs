@@ -891,9 +891,9 @@ cbuffer Constants : register(b0)
     float2 padding;
 };
 
-static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f);
-static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f);
-static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f);
+static const float3 yCoeff = float3(0.2126f, 0.7152f, 0.0722f) * (219.0f / 255.0f);
+static const float3 uCoeff = float3(-0.1146f, -0.3854f, 0.5f) * (224.0f / 255.0f);
+static const float3 vCoeff = float3(0.5f, -0.4542f, -0.0458f) * (224.0f / 255.0f);
 
 [numthreads(16, 16, 1)]
 void main(uint3 DTid : SV_DispatchThreadID)
@@ -1307,6 +1307,8 @@ void main(uint3 DTid : SV_DispatchThreadID)
                 var desc = adapter?.Description;
                 // The adapter name is used only in log lines.
                 gpuVendor = desc?.Description?.TrimEnd('\0') ?? "Unknown GPU";
+                adapter?.Dispose();
+                dxgiDevice?.Dispose();
                 
                 Debug.LogEvent($"GPU acceleration: Initializing on {gpuVendor} (Feature Level: {m_device.FeatureLevel})");
                 

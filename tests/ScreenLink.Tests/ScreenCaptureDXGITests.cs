@@ -36,7 +36,7 @@ namespace ScreenLink.Tests
 
             Assert.Equal((16, 128, 128), FrameReader.UYVY(frame, 0, 0));
             Assert.Equal((235, 128, 128), FrameReader.UYVY(frame, 3, 0));
-            Assert.Equal((70, 99, 240), FrameReader.UYVY(frame, 4, 0));
+            Assert.Equal((63, 102, 240), FrameReader.UYVY(frame, 4, 0));
             Assert.Equal((16, 128, 128), FrameReader.UYVY(frame, 6, 0));
             Assert.Equal((235, 128, 128), FrameReader.UYVY(frame, 7, 0));
         }
@@ -60,9 +60,9 @@ namespace ScreenLink.Tests
 
             // Nearest neighbour keeps the edge hard; bilinear blends half way at source 1.5.
             Assert.Equal(16, LumaAt(ScreenCaptureDXGI.ScalingMode.NearestNeighbor, 3));
-            Assert.Equal(216, LumaAt(ScreenCaptureDXGI.ScalingMode.NearestNeighbor, 4));
-            Assert.Equal(116, LumaAt(ScreenCaptureDXGI.ScalingMode.Bilinear, 3));
-            Assert.Equal(216, LumaAt(ScreenCaptureDXGI.ScalingMode.Bilinear, 4));
+            Assert.Equal(188, LumaAt(ScreenCaptureDXGI.ScalingMode.NearestNeighbor, 4));
+            Assert.Equal(102, LumaAt(ScreenCaptureDXGI.ScalingMode.Bilinear, 3));
+            Assert.Equal(188, LumaAt(ScreenCaptureDXGI.ScalingMode.Bilinear, 4));
             // Bicubic and Lanczos sample pixel centres (source 1.25 and 1.75) with wider kernels.
             foreach (var mode in new[] { ScreenCaptureDXGI.ScalingMode.Bicubic, ScreenCaptureDXGI.ScalingMode.Lanczos })
             {
