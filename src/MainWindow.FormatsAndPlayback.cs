@@ -128,7 +128,7 @@ namespace ScreenLink {
 
             // Try to select 4K 2160p30, else HD 1080p30, else first item
             int fourK = newDisplayModeEntries.FindIndex(entry => entry.Value == _BMDDisplayMode.bmdMode4K2160p30);
-            int twO_eighty = newDisplayModeEntries.FindIndex(entry => entry.Value == _BMDDisplayMode.bmdModeHD1080p30);
+            int hd1080 = newDisplayModeEntries.FindIndex(entry => entry.Value == _BMDDisplayMode.bmdModeHD1080p30);
 
             // Default order is 2160p30, then 1080p30, then whatever comes first in device order.
             // With no entries nothing is selected, so m_selectedDisplayMode keeps its previous
@@ -136,8 +136,8 @@ namespace ScreenLink {
             if (fourK >= 0) {
                 SelectVideoFormat(newDisplayModeEntries[fourK], false);
                 return;
-            } else if (twO_eighty >= 0) {
-                SelectVideoFormat(newDisplayModeEntries[twO_eighty], false);
+            } else if (hd1080 >= 0) {
+                SelectVideoFormat(newDisplayModeEntries[hd1080], false);
                 return;
             } else if (newDisplayModeEntries.Count > 0) {
                 SelectVideoFormat(newDisplayModeEntries[0], false);

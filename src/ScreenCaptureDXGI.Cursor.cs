@@ -92,7 +92,7 @@ namespace ScreenLink
                 // Only positions more than one cursor bitmap outside the frame are rejected. The
                 // hotspot offset can still pull a nearby cursor into view, and the per-pixel
                 // clipping below handles the rest.
-                int maxCursorSize = (int)(32 * m_cursorScale);
+                int maxCursorSize = (int)(kBaseCursorSize * m_cursorScale);
                 if (destX < -maxCursorSize || destX >= width + maxCursorSize ||
                     destY < -maxCursorSize || destY >= height + maxCursorSize)
                     return;
@@ -117,7 +117,7 @@ namespace ScreenLink
                         // pixel lands on destX/destY.
                         int drawX = destX - (int)(iconInfo.xHotspot * m_cursorScale);
                         int drawY = destY - (int)(iconInfo.yHotspot * m_cursorScale);
-                        int cursorSizeUYVY = (int)(32 * m_cursorScale);
+                        int cursorSizeUYVY = (int)(kBaseCursorSize * m_cursorScale);
 
                         BITMAPINFO bmi = new BITMAPINFO();
                         bmi.bmiHeader.biSize = (uint)Marshal.SizeOf(typeof(BITMAPINFOHEADER));
@@ -128,7 +128,7 @@ namespace ScreenLink
                         bmi.bmiHeader.biPlanes = 1;
                         // The loops below step 4 bytes per pixel (B, G, R, A), so this must give a
                         // 32-bit DIB.
-                        bmi.bmiHeader.biBitCount = kBaseCursorSize;
+                        bmi.bmiHeader.biBitCount = 32;
                         bmi.bmiHeader.biCompression = 0;
 
                         IntPtr hdc = CreateCompatibleDC(IntPtr.Zero);
@@ -149,16 +149,14 @@ namespace ScreenLink
 
                                 byte* pBits = (byte*)bits;
 
-                                // Each array holds one channel. blueBGR* hold byte 0 (blue),
-                                // greenBGR* hold byte 1 (green) and blackBGR* hold byte 2 (red).
-                                // The set without the suffix is the draw over black, the
-                                // *WhiteWrote set the draw over white.
-                                byte[] blackBGR = new byte[cursorPixels];
-                                byte[] greenBGR = new byte[cursorPixels];
-                                byte[] blueBGR = new byte[cursorPixels];
-                                byte[] blackBGRWhiteWrote = new byte[cursorPixels];
-                                byte[] greenBGRWhiteWrote = new byte[cursorPixels];
-                                byte[] blueBGRWhiteWrote = new byte[cursorPixels];
+                                // Each array holds one channel (B, G or R). buffer1* hold the
+                                // draw over black, buffer2* the draw over white.
+                                byte[] buffer1R = new byte[cursorPixels];
+                                byte[] buffer1G = new byte[cursorPixels];
+                                byte[] buffer1B = new byte[cursorPixels];
+                                byte[] buffer2R = new byte[cursorPixels];
+                                byte[] buffer2G = new byte[cursorPixels];
+                                byte[] buffer2B = new byte[cursorPixels];
 
                                 // Draw 1: Black background
                                 for (int i = 0; i < cursorPixels; i++)
@@ -176,9 +174,9 @@ namespace ScreenLink
                                 DrawIconEx(hdc, 0, 0, hCursor, cursorSizeUYVY, cursorSizeUYVY, 0, IntPtr.Zero, DI_IMAGE | DI_MASK);
                                 for (int i = 0; i < cursorPixels; i++)
                                 {
-                                    blueBGR[i] = pBits[i * 4 + 0];
-                                    greenBGR[i] = pBits[i * 4 + 1];
-                                    blackBGR[i] = pBits[i * 4 + 2];
+                                    buffer1B[i] = pBits[i * 4 + 0];
+                                    buffer1G[i] = pBits[i * 4 + 1];
+                                    buffer1R[i] = pBits[i * 4 + 2];
                                 }
 
                                 // Draw 2: White background
@@ -192,9 +190,9 @@ namespace ScreenLink
                                 DrawIconEx(hdc, 0, 0, hCursor, cursorSizeUYVY, cursorSizeUYVY, 0, IntPtr.Zero, DI_IMAGE | DI_MASK);
                                 for (int i = 0; i < cursorPixels; i++)
                                 {
-                                    blueBGRWhiteWrote[i] = pBits[i * 4 + 0];
-                                    greenBGRWhiteWrote[i] = pBits[i * 4 + 1];
-                                    blackBGRWhiteWrote[i] = pBits[i * 4 + 2];
+                                    buffer2B[i] = pBits[i * 4 + 0];
+                                    buffer2G[i] = pBits[i * 4 + 1];
+                                    buffer2R[i] = pBits[i * 4 + 2];
                                 }
 
                                 // A bitmap still selected into a DC cannot be deleted, so the
@@ -209,9 +207,9 @@ namespace ScreenLink
 
                                 for (int i = 0; i < cursorPixels; i++)
                                 {
-                                    int diffR = blackBGRWhiteWrote[i] - blackBGR[i];
-                                    int diffG = greenBGRWhiteWrote[i] - greenBGR[i];
-                                    int diffB = blueBGRWhiteWrote[i] - blueBGR[i];
+                                    int diffR = buffer2R[i] - buffer1R[i];
+                                    int diffG = buffer2G[i] - buffer1G[i];
+                                    int diffB = buffer2B[i] - buffer1B[i];
 
                                     // Worked example: pure red at alpha 128 reads R=128, G=B=0
                                     // over black and R=255, G=B=127 over white. maxDiff is 127, a
@@ -232,9 +230,9 @@ namespace ScreenLink
                                         // They land here and are drawn opaque with their
                                         // over-black colour.
                                         alpha[i] = 255;
-                                        fgR[i] = blackBGR[i];
-                                        fgG[i] = greenBGR[i];
-                                        fgB[i] = blueBGR[i];
+                                        fgR[i] = buffer1R[i];
+                                        fgG[i] = buffer1G[i];
+                                        fgB[i] = buffer1B[i];
                                     }
                                     else
                                     {
@@ -242,9 +240,9 @@ namespace ScreenLink
                                         // Un-premultiplies the over-black colour. Math.Min caps
                                         // rounding overshoot: a value of 130 at a=128 gives 259,
                                         // which becomes 255.
-                                        fgR[i] = (byte)Math.Min(255, (blackBGR[i] * 255) / a);
-                                        fgG[i] = (byte)Math.Min(255, (greenBGR[i] * 255) / a);
-                                        fgB[i] = (byte)Math.Min(255, (blueBGR[i] * 255) / a);
+                                        fgR[i] = (byte)Math.Min(255, (buffer1R[i] * 255) / a);
+                                        fgG[i] = (byte)Math.Min(255, (buffer1G[i] * 255) / a);
+                                        fgB[i] = (byte)Math.Min(255, (buffer1B[i] * 255) / a);
                                     }
                                 }
 
@@ -452,7 +450,7 @@ namespace ScreenLink
                 try
                 {
                     // Calculate cursor position with hotspot offset
-                    int cursorSize = (int)(32 * cursorScale);
+                    int cursorSize = (int)(kBaseCursorSize * cursorScale);
                     int drawX = cursorX - (int)(iconInfo.xHotspot * cursorScale);
                     int drawY = cursorY - (int)(iconInfo.yHotspot * cursorScale);
 
@@ -463,7 +461,7 @@ namespace ScreenLink
                     bmi.bmiHeader.biHeight = -cursorSize; // Top-down
                     bmi.bmiHeader.biPlanes = 1;
                     // The loops step 4 bytes per pixel, so this must give a 32-bit DIB.
-                    bmi.bmiHeader.biBitCount = kBaseCursorSize;
+                    bmi.bmiHeader.biBitCount = 32;
                     bmi.bmiHeader.biCompression = 0;
 
                     IntPtr hdc = CreateCompatibleDC(IntPtr.Zero);
@@ -682,7 +680,7 @@ namespace ScreenLink
                 try
                 {
                     // Calculate cursor position with hotspot offset
-                    int cursorSize = (int)(32 * cursorScale);
+                    int cursorSize = (int)(kBaseCursorSize * cursorScale);
                     int drawX = cursorX - (int)(iconInfo.xHotspot * cursorScale);
                     int drawY = cursorY - (int)(iconInfo.yHotspot * cursorScale);
 
@@ -693,7 +691,7 @@ namespace ScreenLink
                     bmi.bmiHeader.biHeight = -cursorSize; // Top-down
                     bmi.bmiHeader.biPlanes = 1;
                     // Must give a 32-bit DIB to match the 4-byte stride below.
-                    bmi.bmiHeader.biBitCount = kBaseCursorSize;
+                    bmi.bmiHeader.biBitCount = 32;
                     bmi.bmiHeader.biCompression = 0;
 
                     IntPtr hdc = CreateCompatibleDC(IntPtr.Zero);

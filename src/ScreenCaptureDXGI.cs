@@ -79,7 +79,7 @@ namespace ScreenLink
         /// <summary>
         /// Matches the black offset of 64 built into s_8to10_SMPTE.
         /// </summary>
-        private const int kSmtpeBlackLevel = 64;
+        private const int kSmpteBlackLevel = 64;
         
         // Scaling optimization: check if we can skip scaling entirely
         private bool m_needsScaling = false;  // True if source != output size
@@ -376,19 +376,19 @@ void main(uint3 DTid : SV_DispatchThreadID)
         half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
         half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
         half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-        float xx_px0 = (float(y_px0) * (255.0f / 256.0f));
+        float yy_px0 = (float(y_px0) * (255.0f / 256.0f));
         float uu_px0 = (float(u_px0) * (255.0f / 256.0f));
         float vv_px0 = (float(v_px0) * (255.0f / 256.0f));
         
         half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
         half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
         half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-        float xx_px1 = (float(y_px1) * (255.0f / 256.0f));
+        float yy_px1 = (float(y_px1) * (255.0f / 256.0f));
         
         uint u_final = uint(uu_px0 * 255.0f + 0.5f);
-        uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
+        uint y0_final = uint(yy_px0 * 255.0f + 0.5f);
         uint v_final = uint(vv_px0 * 255.0f + 0.5f);
-        uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
+        uint y1_final = uint(yy_px1 * 255.0f + 0.5f);
         
         uint temp = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
         gOutput[DTid.xy] = temp;
@@ -410,22 +410,22 @@ void main(uint3 DTid : SV_DispatchThreadID)
     half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
     half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
     half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-    float xx_px0 = (float(y_px0) * (219.0f / 256.0f)) + (16.0f / 256.0f);
+    float yy_px0 = (float(y_px0) * (219.0f / 256.0f)) + (16.0f / 256.0f);
     float uu_px0 = (float(u_px0) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     float vv_px0 = (float(v_px0) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     
     half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
     half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
     half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-    float xx_px1 = (float(y_px1) * (219.0f / 256.0f)) + (16.0f / 256.0f);
+    float yy_px1 = (float(y_px1) * (219.0f / 256.0f)) + (16.0f / 256.0f);
     float uu_px1 = (float(u_px1) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     float vv_px1 = (float(v_px1) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     
     // Average chroma and pack as 8-bit values
     uint u_final = uint(((uu_px0 + uu_px1) / 2.0f) * 255.0f + 0.5f);
-    uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
+    uint y0_final = uint(yy_px0 * 255.0f + 0.5f);
     uint v_final = uint(((vv_px0 + vv_px1) / 2.0f) * 255.0f + 0.5f);
-    uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
+    uint y1_final = uint(yy_px1 * 255.0f + 0.5f);
     
     uint pixel = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
     gOutput[DTid.xy] = pixel;
@@ -500,19 +500,19 @@ void main(uint3 DTid : SV_DispatchThreadID)
     half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
     half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
     half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-    float xx_px0 = (float(y_px0) * (255.0f / 256.0f));
+    float yy_px0 = (float(y_px0) * (255.0f / 256.0f));
     float uu_px0 = (float(u_px0) * (255.0f / 256.0f));
     float vv_px0 = (float(v_px0) * (255.0f / 256.0f));
     
     half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
     half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
     half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-    float xx_px1 = (float(y_px1) * (255.0f / 256.0f));
+    float yy_px1 = (float(y_px1) * (255.0f / 256.0f));
     
     uint u_final = uint(uu_px0 * 255.0f + 0.5f);
-    uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
+    uint y0_final = uint(yy_px0 * 255.0f + 0.5f);
     uint v_final = uint(vv_px0 * 255.0f + 0.5f);
-    uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
+    uint y1_final = uint(yy_px1 * 255.0f + 0.5f);
     
     uint temp = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
     gOutput[DTid.xy] = temp;
@@ -646,19 +646,19 @@ void main(uint3 DTid : SV_DispatchThreadID)
     half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
     half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
     half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-    float xx_px0 = (float(y_px0) * (255.0f / 256.0f));
+    float yy_px0 = (float(y_px0) * (255.0f / 256.0f));
     float uu_px0 = (float(u_px0) * (255.0f / 256.0f));
     float vv_px0 = (float(v_px0) * (255.0f / 256.0f));
     
     half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
     half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
     half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-    float xx_px1 = (float(y_px1) * (255.0f / 256.0f));
+    float yy_px1 = (float(y_px1) * (255.0f / 256.0f));
     
     uint u_final = uint(uu_px0 * 255.0f + 0.5f);
-    uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
+    uint y0_final = uint(yy_px0 * 255.0f + 0.5f);
     uint v_final = uint(vv_px0 * 255.0f + 0.5f);
-    uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
+    uint y1_final = uint(yy_px1 * 255.0f + 0.5f);
     
     gOutput[DTid.xy] = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
 }";
@@ -683,8 +683,7 @@ float sinc(float x) {
 }
 
 float lanczos(float x, float taps) {
-    float s = abs(x) < taps ? sinc(x) * sinc(x / taps) : 0.0f;
-    return s;
+    return abs(x) < taps ? sinc(x) * sinc(x / taps) : 0.0f;
 }
 
 [numthreads(16, 16, 1)]
@@ -777,19 +776,19 @@ void main(uint3 DTid : SV_DispatchThreadID)
         half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
         half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
         half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-        float xx_px0 = (float(y_px0) * (255.0f / 256.0f));
+        float yy_px0 = (float(y_px0) * (255.0f / 256.0f));
         float uu_px0 = (float(u_px0) * (255.0f / 256.0f));
         float vv_px0 = (float(v_px0) * (255.0f / 256.0f));
         
         half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
         half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
         half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-        float xx_px1 = (float(y_px1) * (255.0f / 256.0f));
+        float yy_px1 = (float(y_px1) * (255.0f / 256.0f));
         
         uint u_final = uint(uu_px0 * 255.0f + 0.5f);
-        uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
+        uint y0_final = uint(yy_px0 * 255.0f + 0.5f);
         uint v_final = uint(vv_px0 * 255.0f + 0.5f);
-        uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
+        uint y1_final = uint(yy_px1 * 255.0f + 0.5f);
         
         uint temp = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
         gOutput[DTid.xy] = temp;
@@ -821,21 +820,21 @@ void main(uint3 DTid : SV_DispatchThreadID)
     half u_px0 = half(px0_bgra.r * -0.0972f + px0_bgra.g * -0.3342f + px0_bgra.b * 0.4314f + 0.5019f);
     half v_px0 = half(px0_bgra.r * 0.4314f + px0_bgra.g * -0.3982f + px0_bgra.b * -0.0332f + 0.5019f);
     half y_px0 = half(px0_bgra.r * 0.2235f + px0_bgra.g * 0.707325f + px0_bgra.b * 0.06945f);
-    float xx_px0 = (float(y_px0) * (219.0f / 256.0f)) + (16.0f / 256.0f);
+    float yy_px0 = (float(y_px0) * (219.0f / 256.0f)) + (16.0f / 256.0f);
     float uu_px0 = (float(u_px0) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     float vv_px0 = (float(v_px0) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     
     half u_px1 = half(px1_bgra.r * -0.0972f + px1_bgra.g * -0.3342f + px1_bgra.b * 0.4314f + 0.5019f);
     half v_px1 = half(px1_bgra.r * 0.4314f + px1_bgra.g * -0.3982f + px1_bgra.b * -0.0332f + 0.5019f);
     half y_px1 = half(px1_bgra.r * 0.2235f + px1_bgra.g * 0.707325f + px1_bgra.b * 0.06945f);
-    float xx_px1 = (float(y_px1) * (219.0f / 256.0f)) + (16.0f / 256.0f);
+    float yy_px1 = (float(y_px1) * (219.0f / 256.0f)) + (16.0f / 256.0f);
     float uu_px1 = (float(u_px1) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     float vv_px1 = (float(v_px1) * (224.0f / 256.0f)) + (16.0f / 256.0f);
     
     uint u_final = uint(((uu_px0 + uu_px1) / 2.0f) * 255.0f + 0.5f);
-    uint y0_final = uint(xx_px0 * 255.0f + 0.5f);
+    uint y0_final = uint(yy_px0 * 255.0f + 0.5f);
     uint v_final = uint(((vv_px0 + vv_px1) / 2.0f) * 255.0f + 0.5f);
-    uint y1_final = uint(xx_px1 * 255.0f + 0.5f);
+    uint y1_final = uint(yy_px1 * 255.0f + 0.5f);
     
     uint pixel = u_final | (y0_final << 8) | (v_final << 16) | (y1_final << 24);
     gOutput[DTid.xy] = pixel;
@@ -1103,7 +1102,7 @@ void main(uint3 DTid : SV_DispatchThreadID)
                 m_cursorScale = Math.Max(1.0f, (float)outputHeight / 1080.0f);
                 m_cursorDebugLogged = false;  // Reset debug log for re-initialization
                 Debug.LogEvent(string.Format("Cursor scale: {0:F2} (outputHeight={1}, baseSize={2}, effectiveSize={3})", 
-                    m_cursorScale, outputHeight, (int)kBaseCursorSize, (int)(kBaseCursorSize * m_cursorScale)));
+                    m_cursorScale, outputHeight, kBaseCursorSize, (int)(kBaseCursorSize * m_cursorScale)));
                 
                 // Row bytes: 4 bytes per output pixel
                 m_destRowBytes = m_outputWidth * 4;
