@@ -339,7 +339,7 @@ namespace ScreenLink
                                                     pixelFormat,
                                                     _BMDVideoOutputConversionMode.bmdNoVideoOutputConversion,
                                                     supportedFlags,
-                                                    out var actualMode,
+                                                    out _,
                                                     out var supported);
 
             return Convert.ToBoolean(supported);
@@ -375,7 +375,7 @@ namespace ScreenLink
                                                             _BMDPixelFormat.bmdFormatUnspecified,
                                                             _BMDVideoOutputConversionMode.bmdNoVideoOutputConversion,
                                                             supportedFlags,
-                                                            out var actualMode,
+                                                            out _,
                                                             out var supported);
 
                     if (Convert.ToBoolean(supported))
@@ -493,7 +493,7 @@ namespace ScreenLink
                 case PlaybackState.Running:
                     // Blocks with no timeout until ScheduledPlaybackHasStopped signals the event,
                     // then falls through to the Prerolling teardown.
-                    m_deckLinkOutput.StopScheduledPlayback(0, out var actualStopTime, 100);
+                    m_deckLinkOutput.StopScheduledPlayback(0, out _, 100);
                     m_stopScheduledPlaybackEvent.WaitOne();
                     goto case PlaybackState.Prerolling;
                 case PlaybackState.Prerolling:

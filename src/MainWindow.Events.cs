@@ -649,7 +649,7 @@ namespace ScreenLink
 						key.SetValue("PanoramicTransitionSpeed", (int)m_panoramicTransitionMs);
 
 						// Save panoramic threshold
-						key.SetValue("PanoramicPanThreshold", (int)m_panoramicPanThreshold);
+						key.SetValue("PanoramicPanThreshold", m_panoramicPanThreshold);
 
 						// Save Resolve Aware setting
 						key.SetValue("ResolveAware", m_resolveAware ? 1 : 0);

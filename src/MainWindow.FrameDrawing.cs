@@ -54,8 +54,8 @@ namespace ScreenLink
             try
             {
                 // Calculate cursor position with hotspot offset
-                int posX = cursorX - (int)iconInfo.xHotspot;
-                int posY = cursorY - (int)iconInfo.yHotspot;
+                int posX = cursorX - iconInfo.xHotspot;
+                int posY = cursorY - iconInfo.yHotspot;
 
                 // Standard cursor size
                 int cursorW = 32;

@@ -140,7 +140,7 @@ namespace ScreenLink
 
             float totalNormalizedWidth = normalizedX;
             m_panoramicTotalWidth = (int)totalNormalizedWidth;
-            m_panoramicTotalHeight = (int)primaryHeight;
+            m_panoramicTotalHeight = primaryHeight;
 
             // Calculate timing and scaling for output
             int outputWidth = m_frameWidth;

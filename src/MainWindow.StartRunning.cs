@@ -183,8 +183,7 @@ namespace ScreenLink
 
 					// Initialize ScreenCaptureDXGI
 					m_screenCaptureDXGI = new ScreenCaptureDXGI();
-					var pixelFormat = ScreenCaptureDXGI.OutputPixelFormat.ARGB8;
-					m_screenCaptureDXGI.Initialize(monitorInfo, m_frameWidth, m_frameHeight, pixelFormat);
+					m_screenCaptureDXGI.Initialize(monitorInfo, m_frameWidth, m_frameHeight, ScreenCaptureDXGI.OutputPixelFormat.ARGB8);
 					m_screenCaptureDXGI.CaptureCursor = m_captureCursor;
 					m_screenCaptureDXGI.UseGpuAcceleration = m_preferGpuCapture;
 					m_screenCaptureDXGI.OutputScalingMode = m_outputScalingMode;
@@ -270,8 +269,7 @@ namespace ScreenLink
 
 					// Initialize ScreenCaptureDXGI for starting monitor
 					m_screenCaptureDXGI = new ScreenCaptureDXGI();
-					var pixelFormat = ScreenCaptureDXGI.OutputPixelFormat.ARGB8;
-					m_screenCaptureDXGI.Initialize(monitorInfo, m_frameWidth, m_frameHeight, pixelFormat);
+					m_screenCaptureDXGI.Initialize(monitorInfo, m_frameWidth, m_frameHeight, ScreenCaptureDXGI.OutputPixelFormat.ARGB8);
 					m_screenCaptureDXGI.CaptureCursor = m_captureCursor;
 					m_screenCaptureDXGI.UseGpuAcceleration = m_preferGpuCapture;
 					m_screenCaptureDXGI.OutputScalingMode = m_outputScalingMode;
