@@ -20,7 +20,7 @@ namespace ScreenLink
     public partial class MainWindow : Window
     {
         //-----------------------------------------------------------------------
-        // MouseTrackCaptureThreadProc - OPTIMIZED
+        // MouseTrackCaptureThreadProc
         //-----------------------------------------------------------------------
         private void MouseTrackCaptureThreadProc()
         {
@@ -664,7 +664,7 @@ namespace ScreenLink
         }
 
         //-----------------------------------------------------------------------
-        // CompositeSlideAnimationToBuffer - OPTIMIZED (using Parallel.For)
+        // CompositeSlideAnimationToBuffer (using Parallel.For)
         //-----------------------------------------------------------------------
         private unsafe void CompositeSlideAnimationToBuffer(byte[] destBuffer, int destWidth, int destHeight,
                                                               byte[] oldFrameData, int oldWidth, int oldHeight,

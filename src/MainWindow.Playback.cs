@@ -67,18 +67,18 @@ namespace ScreenLink
         {
             switch (m_selectedSignal)
             {
-                case 50:
+                case kOutputSignalLoadedImage:
                     // Falls back to black while no image has been loaded.
                     return m_videoFrameLoadedImage ?? m_videoFrameBlack;
-                case 0: return m_videoFrameBars;
-                case 1: return m_videoFrameWhite;
-                case 2: return m_videoFrameBlack;
-                case 3: return m_videoFrameCircle;
-                case 4: return m_videoFrameSMPTEBars;
-                case 60: return m_videoFrameBorderOverlay;
-                case 61: return m_videoFrameBorderCrossOverlay;
-                case 62: return m_videoFrameResolutionMatrix;
-                // Unknown signal values show the standard bars, the same as 0.
+                case (int)DisplayGeneratorKind.ColorBars: return m_videoFrameBars;
+                case (int)DisplayGeneratorKind.White: return m_videoFrameWhite;
+                case (int)DisplayGeneratorKind.Black: return m_videoFrameBlack;
+                case (int)DisplayGeneratorKind.Geometry: return m_videoFrameCircle;
+                case (int)DisplayGeneratorKind.SmpteColorBars: return m_videoFrameSMPTEBars;
+                case kOutputSignalBorderOverlay: return m_videoFrameBorderOverlay;
+                case kOutputSignalBorderCrossOverlay: return m_videoFrameBorderCrossOverlay;
+                case kOutputSignalResolutionMatrix: return m_videoFrameResolutionMatrix;
+                // Unknown signal values show the standard bars, the same as ColorBars.
                 default: return m_videoFrameBars;
             }
         }
